@@ -63,7 +63,11 @@ CREATE TABLE IF NOT EXISTS individual_license (
   start_date DATETIME NOT NULL, days INT NOT NULL);
 -- audit_log: written by AuditLibrary.AuditLog.fnMakeLogEntry
 CREATE TABLE IF NOT EXISTS audit_log (
-  audit_log_id BIGINT AUTO_INCREMENT PRIMARY KEY);
+  audit_log_id BIGINT AUTO_INCREMENT PRIMARY KEY, email VARCHAR(255) NOT NULL, identity VARCHAR(255) NOT NULL,
+  action VARCHAR(255) NOT NULL, application VARCHAR(255) NOT NULL, ip_address VARCHAR(64) NOT NULL,
+  user_agent VARCHAR(1024) NOT NULL, details TEXT NOT NULL, file_name VARCHAR(1024) NOT NULL, file_id VARCHAR(255) NOT NULL,
+  target_email VARCHAR(255) NOT NULL, created DATETIME NOT NULL, is_admin BOOLEAN NOT NULL, ref_id BIGINT NOT NULL,
+  additional_data TEXT NOT NULL);
 
 USE quatefenmails;
 CREATE TABLE IF NOT EXISTS aws (

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
-using kHelper = MailBoxHelper.KeyzenHelper;
-using muHelper = MailBoxHelper.UserManagement;
-using cdoHelper = MailBoxHelper.CalendarDataHelper;
-using logHelper = QuatefenCore.Logging.Event;
-using QuatefenCore.Logging;
-using QuatefenCore.Helpers;
 using Microsoft.Exchange.WebServices.Data;
 
 namespace DorriRia

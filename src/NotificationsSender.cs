@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using QuatefenCore;
 using MySql.Data.MySqlClient;
 using KHelperFunctions;
 using ConfigReader;
@@ -12,7 +11,6 @@ using MailboxManager;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using AWSWorker;
 
 namespace DorriRia
 {

@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 D=/tmp/dorriria
-mkdir -p $D/smtp $D/hybrid "${EWS_MAILBOX_ROOT:-$D/mailstore}/bounces@mailer.example/Inbox"
+mkdir -p $D/smtp/tmp $D/smtp/new $D/smtp/cur $D/hybrid "${EWS_MAILBOX_ROOT:-$D/mailstore}/bounces@mailer.example/Inbox"
 up() { (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null; }
 wait_up() { for i in $(seq 120); do up $1 && return 0; sleep 0.5; done; echo "port $1 did not open"; return 1; }
 if ! up 3306; then (service mariadb start || (mysqld_safe &)) >/dev/null 2>&1; wait_up 3306; fi

@@ -393,14 +393,11 @@ namespace DorriRia.Processors
                                             KHelper.fnCaptureInfoToLogs("START Process to send email to: " + emailids[n] + " with subject: " + strSubject, false, "");
                                             if (strBodyType.Equals("Html body", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                // bDeleteAttachment is true, so the first send
-                                                // deletes the temp file. Later recipients in the
-                                                // loop get an attachment path that no longer exists.
-                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, true);
+                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
                                             }
                                             else
                                             {
-                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, true);
+                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
                                             }
                                             KHelper.fnCaptureInfoToLogs("END Process to send email to: " + strEmailID + " with subject: " + strSubject, false, "");
                                             KHelper.fnCaptureInfoToLogs("*********************************************************************", false, "");

@@ -1,0 +1,165 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace DorriRia.Tests
+{
+    /// <summary>
+    /// Job 5: bounced invitations from quatefenmails.mailqueue and from the Exchange mailbox of emailLoginID (the
+    /// stand-in store under EWS_MAILBOX_ROOT), through the service's own start. The first pass runs at start, so
+    /// everything is put in place before it.
+    /// </summary>
+    public class BounceEmailCheckerTests : IDisposable
+    {
+        readonly string strId = Guid.NewGuid().ToString("N").Substring(0, 12);
+        readonly string strRoot = Path.Combine(Path.GetTempPath(), "ews-" + Guid.NewGuid().ToString("N"));
+        readonly string strOldRoot = Environment.GetEnvironmentVariable("EWS_MAILBOX_ROOT");
+        readonly string strInbox;
+        readonly string strIndividual = ConfigurationManager.AppSettings["individualfolder"];
+        readonly string strCorporate = ConfigurationManager.AppSettings["corporateadminfolder"];
+
+        public BounceEmailCheckerTests()
+        {
+            strInbox = Directory.CreateDirectory(Path.Combine(strRoot, "bounces@mailer.example", "Inbox")).FullName;
+            Environment.SetEnvironmentVariable("EWS_MAILBOX_ROOT", strRoot);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("EWS_MAILBOX_ROOT", strOldRoot);
+            Directory.Delete(strRoot, true);
+            foreach (string strFile in Directory.GetFiles(strIndividual, "*" + strId + "*"))
+            {
+                File.Delete(strFile);
+            }
+            foreach (string strFile in Directory.GetFiles(strCorporate, "*" + strId + "*"))
+            {
+                File.Delete(strFile);
+            }
+            TestEnv.Exec("quatefen", "DELETE FROM temporary_hold WHERE inviteemail=@p0", fnAddress("inviter"));
+            TestEnv.Exec("quatefen", "DELETE FROM keysdata WHERE email LIKE @p0", "%-" + strId + "@bounce.example");
+            TestEnv.Exec("quatefen", "DELETE FROM mailqueue WHERE `to`=@p0", fnAddress("inviter"));
+            TestEnv.Exec("quatefenmails", "DELETE FROM mailqueue WHERE recipient LIKE @p0", "%-" + strId + "@bounce.example");
+        }
+
+        string fnAddress(string strName)
+        {
+            return strName + "-" + strId + "@bounce.example";
+        }
+
+        // an invited key (keysdata row and key files), held in temporary_hold unless bHeld is false
+        void fnInvite(string strName, bool bHeld = true)
+        {
+            TestEnv.Exec("quatefen", "INSERT INTO keysdata (email, encryptionkey, decryptionkey, created) VALUES (@p0, @p1, @p2, NOW())", fnAddress(strName), strName + strId + ".pub", strName + strId + ".prv");
+            if (bHeld)
+            {
+                TestEnv.Exec("quatefen", "INSERT INTO temporary_hold (keys_id, inviteemail) VALUES (LAST_INSERT_ID(), @p0)", fnAddress("inviter"));
+            }
+            File.WriteAllText(Directory.CreateDirectory(strIndividual).FullName + "/" + strName + strId + ".prv", "key");
+            File.WriteAllText(Directory.CreateDirectory(strCorporate).FullName + "/" + strName + strId + ".pub", "key");
+        }
+
+        bool fnKept(string strName)
+        {
+            return TestEnv.Scalar("quatefen", "SELECT keys_id FROM keysdata WHERE email=@p0", fnAddress(strName)) != null
+                && File.Exists(strIndividual + strName + strId + ".prv") && File.Exists(strCorporate + strName + strId + ".pub");
+        }
+
+        void fnBounceRow(string strName, string strResponse)
+        {
+            TestEnv.Exec("quatefenmails", "INSERT INTO mailqueue (recipient, replyto_email, subject, sns_response, bounce_reason) VALUES (@p0, @p1, 'Quatefen Invitation', @p2, 'mailbox full')", fnAddress(strName), fnAddress("inviter"), strResponse);
+        }
+
+        object fnNotified(string strName)
+        {
+            return TestEnv.Scalar("quatefenmails", "SELECT sender_notified_if_failure FROM mailqueue WHERE recipient=@p0", fnAddress(strName));
+        }
+
+        void fnMail(string strFile, string strTo, string strSubject, string strBody)
+        {
+            File.WriteAllText(Path.Combine(strInbox, strFile + ".eml"), "To: " + strTo + "\r\nSubject: " + strSubject + "\r\n\r\n" + strBody + "\r\n");
+        }
+
+        bool fnIn(string strFolder, string strFile)
+        {
+            return File.Exists(Path.Combine(strRoot, "bounces@mailer.example", strFolder, strFile + ".eml"));
+        }
+
+        [Fact]
+        public void BouncesDeleteTheInvitedKeysInformTheInviterAndSortTheInbox()
+        {
+            fnInvite("row");
+            fnBounceRow("row", "Bounce");
+            fnInvite("ndr");
+            fnMail("ndr", fnAddress("ndr"), "Delivery Status Notification", "Remote server returned #5.1.1 user unknown");
+            fnInvite("body");
+            fnMail("body", "Bounce Desk <bounces@mailer.example>", "Undeliverable: Quatefen Invitation", "Delivery has failed to these recipients:\r\n  " + fnAddress("body"));
+            // only the mail in 511 and Undeliverable deletes keys
+            fnInvite("delayed");
+            fnMail("delayed", fnAddress("delayed"), "Delayed", "retrying #4.4.1 timeout");
+            fnMail("ignore", "bounces@mailer.example", "Please IGNORE", "nothing");
+            fnMail("away", "bounces@mailer.example", "Automatic reply: Quatefen Invitation", "I am away");
+            fnMail("note", "bounces@mailer.example", "Hello", "just a note");
+            GALVOLINService service = TestEnv.StartService();
+            try
+            {
+                Assert.True(TestEnv.WaitFor(() => fnIn("Deleted Items", "ndr") && fnIn("Deleted Items", "body")));
+                Assert.Equal(1, Convert.ToInt32(fnNotified("row")));
+                Assert.False(fnKept("row") || fnKept("ndr") || fnKept("body"));
+                Assert.True(fnKept("delayed"));
+                Assert.True(fnIn("Inbox/441", "delayed") && fnIn("Inbox/Ignore", "ignore") && fnIn("Inbox/OutOfOffice", "away") && fnIn("Inbox", "note"));
+                Assert.True(TestEnv.WaitFor(() => EmailQueueTests.fnMailsTo(fnAddress("inviter"), fnAddress("row")) == 1
+                    && EmailQueueTests.fnMailsTo(fnAddress("inviter"), fnAddress("ndr")) == 1 && EmailQueueTests.fnMailsTo(fnAddress("inviter"), fnAddress("body")) == 1));
+            }
+            finally
+            {
+                service.fnStopService();
+            }
+        }
+
+        static GALVOLINService serviceInDomain;
+
+        static void fnStartInDomain()
+        {
+            serviceInDomain = TestEnv.StartService();
+        }
+
+        static void fnStopInDomain()
+        {
+            serviceInDomain.fnStopService();
+        }
+
+        [Fact]
+        public void OnlyHeldInvitesOfBounceRowsAreDeletedAndAMissingPasswordIsLogged()
+        {
+            fnInvite("accepted", false);
+            fnBounceRow("accepted", "Bounce");
+            fnInvite("delivered");
+            fnBounceRow("delivered", "Delivery");
+            fnMail("ndr", fnAddress("delivered"), "Undeliverable:", "#5.1.1");
+            string strMessage = "You need to enter a valid login id and password in the app settings";
+            long lLogged = Convert.ToInt64(TestEnv.Scalar("quatefen_exceptions", "SELECT COUNT(*) FROM log WHERE message=@p0", strMessage));
+            // the checker reads the password from its config file, so the service runs in a domain of its own with a copy
+            // of that file whose emailPassword is empty
+            string strConfig = Path.Combine(strRoot, "nopassword.config");
+            File.WriteAllText(strConfig, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "(key=\"emailPassword\" value=\")[^\"]*", "$1"));
+            AppDomain domain = AppDomain.CreateDomain("no password", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = strConfig });
+            domain.DoCallBack(fnStartInDomain);
+            try
+            {
+                Assert.True(TestEnv.WaitFor(() => Convert.ToInt64(TestEnv.Scalar("quatefen_exceptions", "SELECT COUNT(*) FROM log WHERE message=@p0", strMessage)) > lLogged));
+                Assert.Equal(1, Convert.ToInt32(fnNotified("accepted")));
+                Assert.Equal(0, Convert.ToInt32(fnNotified("delivered")));
+                Assert.True(fnKept("accepted") && fnKept("delivered"));
+                Assert.True(fnIn("Inbox", "ndr"));
+            }
+            finally
+            {
+                // (Mono's AppDomain.Unload hangs here; the stopped domain goes with the process)
+                domain.DoCallBack(fnStopInDomain);
+            }
+        }
+    }
+}
