@@ -68,8 +68,11 @@ namespace DorriRia
                             if (m.no_of_tries < 5)
                             {
                                 bool bMailSent = false;
+                                // Recipients not reached stay in the row for the next try; those reached are not sent again.
+                                string strFailedTo = "";
                                 foreach (string strTo in m.to.Split(';'))
                                 {
+                                    bMailSent = false;
                                     try
                                     {
                                         //we need to check if this is a hybrid email that need to be sent via the new format or direct smtp, but this will only affect emails that are not from the notification addresses
@@ -99,9 +102,6 @@ namespace DorriRia
 
                                             if (KMailer.fnSendEmailUsingSMTP(strTo, m.subject, m.body, strSMTPHost, strSMTPUsername, strSMTPPassword, nSMTPPort, bIsSSL, m.mailtype, m.senders_name, strFromEmailForAllEmails, m.reply_to))
                                             {
-                                                MySqlCommand cmd = new MySqlCommand("DELETE from mailqueue WHERE mailqueueid=@mailqueueid", mysqlConnection);
-                                                cmd.Parameters.Add("@mailqueueid", MySqlDbType.Int64).Value = m.mailqueueid;
-                                                cmd.ExecuteNonQuery();
                                                 bMailSent = true;
                                             }
                                         }
@@ -116,19 +116,16 @@ namespace DorriRia
                                             //the only change here form the other is that the email contens needs to be sent as encrypted, and will be decrypted later on 
                                             //at the SendEmailvia SMTP function
                                             if (WebServiceCaller.fnSendEmail(KSecure.SymmIOS.Encrypt("<mail>"
-                                                                                            + "<from_email>" + strFromEmailForAllEmails + "</from_email>"
-                                                                                                + "<from_name>" + strSendersName + "</from_name>"
-                                                                                                + "<to>" + strTo + "</to>"
-                                                                                                + "<subject>" + m.subject + "</subject>"
+                                                                                            + "<from_email>" + System.Security.SecurityElement.Escape(strFromEmailForAllEmails) + "</from_email>"
+                                                                                                + "<from_name>" + System.Security.SecurityElement.Escape(strSendersName) + "</from_name>"
+                                                                                                + "<to>" + System.Security.SecurityElement.Escape(strTo) + "</to>"
+                                                                                                + "<subject>" + System.Security.SecurityElement.Escape(m.subject) + "</subject>"
                                                                                                 + "<body>" + strBody + "</body>"
                                                                                                 + "<attachment></attachment>"
                                                                                                 + "<attachmentname></attachmentname>"
                                                                                                 + "<mailtype>" + m.mailtype.ToString() + "</mailtype>"
                                                                              + "</mail>", KSecure.Constants.HYBRIDEMAILKEY), m.additional_data) == true)
                                             {
-                                                MySqlCommand cmd = new MySqlCommand("DELETE from mailqueue WHERE mailqueueid=@mailqueueid", mysqlConnection);
-                                                cmd.Parameters.Add("@mailqueueid", MySqlDbType.Int64).Value = m.mailqueueid;
-                                                cmd.ExecuteNonQuery();
                                                 bMailSent = true;
                                             }
                                             else
@@ -141,13 +138,24 @@ namespace DorriRia
                                     {
                                         KHelper.fnCaptureExceptionToLogs("DorriRia - EmailQueueSender", "Application", MethodBase.GetCurrentMethod().ToString(), except, "", "");
                                     }
+                                    if (bMailSent == false)
+                                    {
+                                        strFailedTo = strFailedTo + strTo + ";";
+                                    }
                                 }
-                                if (bMailSent == false)
+                                if (strFailedTo.Length == 0)
+                                {
+                                    MySqlCommand cmd = new MySqlCommand("DELETE from mailqueue WHERE mailqueueid=@mailqueueid", mysqlConnection);
+                                    cmd.Parameters.Add("@mailqueueid", MySqlDbType.Int64).Value = m.mailqueueid;
+                                    cmd.ExecuteNonQuery();
+                                }
+                                else
                                 {
                                     m.no_of_tries++;
-                                    MySqlCommand cmd = new MySqlCommand("UPDATE mailqueue SET no_of_tries=@no_of_tries WHERE mailqueueid=@mailqueueid", mysqlConnection);
+                                    MySqlCommand cmd = new MySqlCommand("UPDATE mailqueue SET no_of_tries=@no_of_tries, `to`=@to WHERE mailqueueid=@mailqueueid", mysqlConnection);
                                     cmd.Parameters.Add("@mailqueueid", MySqlDbType.Int64).Value = m.mailqueueid;
                                     cmd.Parameters.Add("@no_of_tries", MySqlDbType.Int64).Value = m.no_of_tries;
+                                    cmd.Parameters.Add("@to", MySqlDbType.VarChar).Value = strFailedTo.TrimEnd(';');
                                     cmd.ExecuteNonQuery();
 
                                     if (m.no_of_tries == 5)
@@ -162,6 +170,11 @@ namespace DorriRia
                     catch (Exception exc)
                     {
                         KHelper.fnCaptureExceptionToLogs("DorriRia - EmailQueueSender", "Application", MethodBase.GetCurrentMethod().ToString(), exc, "", "");
+                        if (dataReader != null)
+                        {
+                            dataReader.Close();
+                            dataReader = null;
+                        }
                     }
                     are.WaitOne(500);
                 }

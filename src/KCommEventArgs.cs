@@ -59,6 +59,8 @@ namespace DorriRia
             }
             catch (Exception e)
             {
+                // A reply without its result, message or data is no success.
+                m_bResult = false;
                 KHelper.fnCaptureExceptionToLogs("", "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), e);
             }
         }

@@ -31,7 +31,7 @@ namespace DorriRia
                 service = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
                 service.Credentials = new WebCredentials(strLoginID, strPassword); //authentication process
 
-                //  Bypass Certificate Error
+                //  Certificate check: only a valid certificate is accepted
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((obj, certificate, chain, sslPolicyErrors) =>
                 {
                     if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
@@ -49,7 +49,7 @@ namespace DorriRia
                                 {
                                     if (certificate.Subject == certificate.Issuer && status.Status == X509ChainStatusFlags.UntrustedRoot)
                                     {
-                                        // Self-signed certificates with an untrusted root are valid.
+                                        // A self-signed root is reported as chain errors after the loop.
                                         continue;
                                     }
                                     else
@@ -76,10 +76,10 @@ namespace DorriRia
                                 }
                             }
 
-                            // When processing reaches this line, the only errors in the certificate chain are
-                            // untrusted root errors for self-signed certificates. These certificates are valid
-                            // for default Exchange server installations, so return true.
-                            return true;
+                            // Any error in the certificate chain, a self-signed root included, makes the
+                            // certificate invalid.
+                            strErrorMessage = "Remote SSL Certificate Chain Errors";
+                            return false;
                         }
                         else
                         {
@@ -100,7 +100,7 @@ namespace DorriRia
                         }
                     }
                 });
-                //  End of Bypass Certificate
+                //  End of certificate check
 
                 service.Url = new Uri(strURLToEWS);
                 inbox = Folder.Bind(service, WellKnownFolderName.Inbox);
@@ -202,13 +202,14 @@ namespace DorriRia
             FindItemsResults<Item> results = null;
             try
             {
-                ItemView view = new ItemView(inbox.TotalCount);
+                ItemView view = new ItemView(Math.Max(Folder.Bind(service, folderID).TotalCount, 1));
                 view.PropertySet = new PropertySet(BasePropertySet.IdOnly);
                 results = service.FindItems(folderID, "", view);
 
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                strErrorMessage = error.Message;
             }
             return results;
         }
@@ -263,7 +264,7 @@ namespace DorriRia
             FindItemsResults<Item> results = null;
             try
             {
-                ItemView view = new ItemView(inbox.TotalCount);
+                ItemView view = new ItemView(Math.Max(inbox.TotalCount, 1));
                 view.PropertySet = new PropertySet(BasePropertySet.IdOnly);
 
                 //filter
@@ -306,8 +307,9 @@ namespace DorriRia
                 }
 
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                strErrorMessage = error.Message;
             }
             return arrEmails;
         }
@@ -322,8 +324,9 @@ namespace DorriRia
                 Folder drinboxFolder1 = Folder.Bind(service, folder);
                 drinboxFolder1.Empty(DeleteMode.MoveToDeletedItems, true); //You can use HardDelete, SoftDelete, MoveToDeletedItems values in the first parameter.
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                strErrorMessage = error.Message;
             }
         }
         #endregion

@@ -194,17 +194,19 @@ namespace DorriRia
 
         #region method
 
-        static bool RedirectionUrlValidationCallback(string redirectionUrl)
+        static bool RedirectionUrlValidationCallback(string redirectionUrl, string strEmailAddress)
         {
             // The default for the validation callback is to reject the URL.
             bool result = false;
 
             Uri redirectionUri = new Uri(redirectionUrl);
+            string strDomain = strEmailAddress.Substring(strEmailAddress.LastIndexOf('@') + 1);
 
-            // Validate the contents of the redirection URL. In this simple validation
-            // callback, the redirection URL is considered valid if it is using HTTPS
-            // to encrypt the authentication credentials. 
-            if (redirectionUri.Scheme == "https")
+            // Validate the contents of the redirection URL. The redirection URL is considered valid
+            // if it is using HTTPS to encrypt the authentication credentials, and its host is the
+            // mailbox's domain or a host under it, so the credentials go to no foreign host.
+            if (redirectionUri.Scheme == "https" && (redirectionUri.Host.Equals(strDomain, StringComparison.OrdinalIgnoreCase)
+                || redirectionUri.Host.EndsWith("." + strDomain, StringComparison.OrdinalIgnoreCase)))
             {
                 result = true;
             }
@@ -242,10 +244,9 @@ namespace DorriRia
                         }
                     }
                 }
-                // When processing reaches this line, the only errors in the certificate chain are
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // Any error in the certificate chain, a self-signed root included, makes the
+                // certificate invalid.
+                return false;
             }
             // In all other cases, return false.
             return false;
@@ -259,14 +260,14 @@ namespace DorriRia
             {
 
                 strError = "";
-                //  Bypass Certificate Error
+                //  Certificate check: only a valid certificate is accepted
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
 
 
                 ExchangeService serviceAutoDiscover = new ExchangeService(ExchangeVersion.Exchange2007_SP1);
 
-                if (strUsername.Length == 0) { strError = "No username supplied"; }
-                if (strPassword.Length == 0) { strError = "No password supplied"; }
+                if (strUsername.Length == 0) { strError = "No username supplied"; return strAutoDiscoverEWSUrl; }
+                if (strPassword.Length == 0) { strError = "No password supplied"; return strAutoDiscoverEWSUrl; }
 
                 serviceAutoDiscover.UseDefaultCredentials = bUseDefaultCredentials;
                 serviceAutoDiscover.Credentials = new WebCredentials(strUsername, strPassword);
@@ -275,7 +276,7 @@ namespace DorriRia
                 // ExchangeService object. ExchangeService uses the Autodiscover service
                 // to get the EWS endpoint for a specified email address. 
 
-                serviceAutoDiscover.AutodiscoverUrl(strEmailAddress, RedirectionUrlValidationCallback);
+                serviceAutoDiscover.AutodiscoverUrl(strEmailAddress, strUrl => RedirectionUrlValidationCallback(strUrl, strEmailAddress));
 
 
                 // The AutodiscoverUrl method creates a call to the Autodiscover service to 
@@ -305,7 +306,7 @@ namespace DorriRia
 
             try
             {
-                // Bypass Certificate Error
+                // Certificate check: only a valid certificate is accepted
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidationCallBack);
 
                 objES = new ExchangeService(ExchangeVersion.Exchange2007_SP1);

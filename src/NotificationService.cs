@@ -38,7 +38,7 @@ namespace DorriRia
                     // The text is parsed with Convert.ToBoolean, which accepts "True" or "False"
                     // but throws on "1" or "0".
                     if (!DBNull.Value.Equals(rdr["notified"])) { notification.notified = Convert.ToBoolean(rdr["notified"].ToString()); }
-                    if (!DBNull.Value.Equals(rdr["notification_datetime"])) { notification.notification_datetime = rdr["notification_datetime"].ToString(); }
+                    if (!DBNull.Value.Equals(rdr["notified_datetime"])) { notification.notified_datetime = rdr["notified_datetime"].ToString(); }
                     if (!DBNull.Value.Equals(rdr["userhostaddress"])) { notification.userhostaddress = rdr["userhostaddress"].ToString(); }
                     if (!DBNull.Value.Equals(rdr["event"])) { notification.notification_event = rdr["event"].ToString(); }
                     NotificationList.Add(notification);

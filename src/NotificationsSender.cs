@@ -256,8 +256,7 @@ namespace DorriRia
         /// <summary>
         /// Compares the number of rows logged in quatefen_exceptions.log in the last hour against
         /// the configured maxexceptionsperhour and emails a fixed list when the count reaches it. A
-        /// missing or non-numeric setting gives 0 from TryParse. 0 passes the &gt; -1 test, so an
-        /// alert is then sent every hour, even when nothing was logged.
+        /// missing or non-numeric setting turns the check off.
         /// </summary>
         public void fnSendExceptionNotification()
         {
@@ -266,8 +265,11 @@ namespace DorriRia
             {
                 int maxExceptions = -1;
                 
-                int.TryParse(ConfigReader.ConfigReader.fnReadWebConfigData("maxexceptionsperhour", ""), out maxExceptions);
-                // Only a negative setting such as -1 turns the check off.
+                if (!int.TryParse(ConfigReader.ConfigReader.fnReadWebConfigData("maxexceptionsperhour", ""), out maxExceptions))
+                {
+                    maxExceptions = -1;
+                }
+                // A negative setting such as -1 turns the check off.
                 if(maxExceptions>-1)
                 {
                     string strConnectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefenexceptionsdb");

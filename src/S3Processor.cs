@@ -105,17 +105,27 @@ namespace DorriRia
                             KHelper.fnCaptureInfoToLogs("DorriRia - S3Processor - Processing file: " + readerCmd["key"].ToString());
                             // Uses the _MED and main connections because connectionMailDB is busy
                             // with this reader.
-                            if (fnRegisterFile(readerCmd["key"].ToString(), strLoginID, strPassword, readerCmd["eventtime"].ToString(), connectionMailDB_MED, connectionMainDB) == true)
+                            bool bRegistered = false;
+                            try
+                            {
+                                bRegistered = fnRegisterFile(readerCmd["key"].ToString(), strLoginID, strPassword, readerCmd["eventtime"].ToString(), connectionMailDB_MED, connectionMainDB);
+                            }
+                            catch (Exception ex)
+                            {
+                                // A row that throws, such as one whose event time is no date, counts as a failed try.
+                                KHelper.fnCaptureExceptionToLogs("DorriRia - S3Processor", "Application", MethodBase.GetCurrentMethod().ToString(), ex);
+                            }
+                            if (bRegistered == true)
                             {
                                 strEntriesToRemove = strEntriesToRemove + readerCmd["id"].ToString() + ",";
+
+                                // Check if I can record stats from the key path and update database, once per imported file
+                                fnRecordStats(readerCmd["key"].ToString());
                             }
                             else
                             {
                                 strEmailEntriesTemp_MED = strEmailEntriesTemp_MED + readerCmd["id"].ToString() + ",";
                             }
-
-                            // Check if I can record stats from the key path and update database
-                            fnRecordStats(readerCmd["key"].ToString());
                         }
 
                         // The ids are joined as "12,15,". The trailing comma is trimmed so the IN
@@ -216,6 +226,11 @@ namespace DorriRia
                     catch (Exception ex)
                     {
                         KHelper.fnCaptureExceptionToLogs("DorriRia - S3Processor", "Application", MethodBase.GetCurrentMethod().ToString(), ex);
+                        if (readerCmd != null)
+                        {
+                            readerCmd.Close();
+                            readerCmd = null;
+                        }
                     }
 
                     // The pause still happens after a failed pass, so repeated errors are logged
@@ -420,6 +435,7 @@ namespace DorriRia
             }
             catch (Exception ex)
             {
+                KHelper.fnCaptureExceptionToLogs("DorriRia - S3Processor", "Application", MethodBase.GetCurrentMethod().ToString(), ex);
             }
             finally
             {

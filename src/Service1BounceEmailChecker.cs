@@ -534,9 +534,12 @@ namespace DorriRia
                             KHelper.fnCaptureInfoToLogs("DorriRia - BounceEmailChecker - Processing email: " + displayTo);
                             if (KValidation.ValidateEmail(displayTo))
                             {
-                                fnDeleteInvitesAndInformSender(connectionMain, displayTo);
-                                KHelper.fnCaptureInfoToLogs("DorriRia - BounceEmailChecker - Deleting the email for " + displayTo);
-                                item.Delete(DeleteMode.MoveToDeletedItems);
+                                // The bounce mail stays for the next pass unless the invite is handled.
+                                if (fnDeleteInvitesAndInformSender(connectionMain, displayTo))
+                                {
+                                    KHelper.fnCaptureInfoToLogs("DorriRia - BounceEmailChecker - Deleting the email for " + displayTo);
+                                    item.Delete(DeleteMode.MoveToDeletedItems);
+                                }
                             }
                             else
                             {
@@ -544,14 +547,20 @@ namespace DorriRia
                                 {
                                     string strBody = (string)email.Body;
                                     Regex r = new Regex(@"[\'a-zA-Z0-9._-]+@([a-zA-Z0-9.-]+\.)+[a-zA-Z0-9.-]{2,10}",RegexOptions.IgnoreCase);
+                                    // Every address in the body is handled; the bounce mail is moved once, after the last.
+                                    bool bFound = false, bHandled = true;
                                     for (Match m = r.Match(strBody); m.Success; m = m.NextMatch())
                                     {
                                         if (KValidation.ValidateEmail(m.Value))
                                         {
-                                            fnDeleteInvitesAndInformSender(connectionMain, m.Value);
+                                            bHandled = fnDeleteInvitesAndInformSender(connectionMain, m.Value) && bHandled;
                                             KHelper.fnCaptureInfoToLogs("DorriRia - BounceEmailChecker - Deleting the email for " + m.Value);
-                                            item.Delete(DeleteMode.MoveToDeletedItems);
+                                            bFound = true;
                                         }
+                                    }
+                                    if (bFound && bHandled)
+                                    {
+                                        item.Delete(DeleteMode.MoveToDeletedItems);
                                     }
                                 }
                                 catch(Exception e)

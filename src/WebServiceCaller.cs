@@ -11,7 +11,7 @@ namespace DorriRia
         internal static string fnExecuteCommand(string strObjectName, string strCommand, string strXMLParameters, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
             objGALVOLINService.Url = strWebURL;
@@ -24,7 +24,7 @@ namespace DorriRia
         internal static bool fnResetKeysForDomainIdentities(long nUserID, string strSecuredAdminPassword, string strSecuredAdminPrivateKeyFileName, string[] lstDecryptionFileNames, string strTemporaryPassword, string strEmailAddressOfPrivateKeyHolder, ref string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -37,7 +37,7 @@ namespace DorriRia
         internal static bool fnCheckStatus(string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -50,7 +50,7 @@ namespace DorriRia
         internal static bool fnCheckKeysFolders(out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -63,7 +63,7 @@ namespace DorriRia
         internal static bool IsFilePresentInCorporateFolder(string strDecryptionFileName, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -76,7 +76,7 @@ namespace DorriRia
         internal static bool fnGenerateKeys(string strDecryptionKeyFileName, string strEncryptionKeyFileName, string strSecuredPassword, string strSecurePasswordForAdministratorKeySet, int nKeySize, bool bCopyAdministratorKeySetAlso, string strAdministratorsUserMasterID, ServiceAccountDetailsHybrid[] lstSharedIdentities, out string strEncryptionKey, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -89,7 +89,7 @@ namespace DorriRia
         internal static bool fnReplacePasswordOnKeyFile(string strDecryptionKeyFileName, long nUserType, string strSecuredOldPassword, string strSecuredNewPassword, out string strNewFileName, out string strOldFileName, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -102,7 +102,7 @@ namespace DorriRia
         internal static bool fnStoreKeys(string strEncryptionFileName, string strDecryptionFileName, string strIndividualDecryptionKey, string strIndividualEncryptionKey, string strAdminDecryptionKey, string strAdminEncryptionKey, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -115,7 +115,7 @@ namespace DorriRia
         internal static bool fnRevokeKeys(string strCurrentEncryptFileName, string strCurrentDecryptFileName, string strNewEncryptFileName, string strNewDecryptFileName, int nKeyType, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -128,7 +128,7 @@ namespace DorriRia
         internal static bool fnAuthenticateUserByPrivateKey(string strPasswordToReEncryptE, string strEncryptedDecryptionFileNames, int nUserType, string strEmailAddressOfThePrivateKeyHolder, string strAdminKeyFileName, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -141,7 +141,7 @@ namespace DorriRia
         internal static bool fnGenerateGALVOLINForAdminKey(string[] lstDecryptionKeyFileName, string strAdminPasswordE, string strAdminEmailAddressE, string strAdminPublicKeyE, bool bGenerateOnlyForAdminKey, out string[] lstFilesThatNeedRegeneration, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -154,7 +154,7 @@ namespace DorriRia
         internal static bool fnUpdateServiceAccountStatus(string[] lstDecryptionKeyFileName, string strAdminPasswordE, string strAdminEmailAddressE, string strAdminPrivateKeyE, string strServiceAccountEmailAddress, string strPublicKeyForServiceAccountHolder, bool bAdd, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -167,7 +167,7 @@ namespace DorriRia
         internal static bool fnCreateGALVOLINForKey(string strIdentityEmailAddress, ServiceAccountDetailsHybrid[] lstSharedIdentities, string strDecryptionKeyFileName, string strUserPasswordE, out string strError, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;
@@ -181,7 +181,7 @@ namespace DorriRia
         internal static bool fnSendEmail(string contents, string strWebURL)
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HybridTools objGALVOLINService = new HybridTools();
             objGALVOLINService.Timeout = 120000;

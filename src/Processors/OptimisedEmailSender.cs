@@ -62,6 +62,7 @@ namespace DorriRia.Processors
                     myReader.Close();
                     myReader = null;
                 }
+                mailconnection.Close();
 
 
                 connection = new MySqlConnection(strquatefendb);
@@ -117,7 +118,7 @@ namespace DorriRia.Processors
                                 {
                                     ///File could be large... So we are putting it in a file..
                                     string[] strQuatefenPath1 = item.strData.Split('|');
-                                    if (strQuatefenPath1.Length > 0)
+                                    if (strQuatefenPath1.Length > 1)
                                     {
                                         // The file is only removed after a successful send, so a
                                         // failed item keeps its file for the next retry.
@@ -182,6 +183,11 @@ namespace DorriRia.Processors
                     catch (Exception ex)
                     {
                         KHelper.fnCaptureExceptionToLogs(this.GetType().Name, "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), ex, "", "");
+                        if (myReader != null)
+                        {
+                            myReader.Close();
+                            myReader = null;
+                        }
                     }
                     // Runs after every pass, including a failed one, so errors cannot spin the
                     // loop without a pause.
@@ -191,6 +197,14 @@ namespace DorriRia.Processors
             catch (Exception ex)
             {
                 KHelper.fnCaptureExceptionToLogs(this.GetType().Name, "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), ex, "", "");
+            }
+            finally
+            {
+                if (connection != null)
+                {
+                    connection.Close();
+                    connection = null;
+                }
             }
         }
 
@@ -381,9 +395,8 @@ namespace DorriRia.Processors
                                     if (bSplitEmails == true)
                                     {
                                         // In split mode, CC and BCC addresses become separate To
-                                        // recipients, each with its own message. Only the last
-                                        // send's result is returned, so earlier per-recipient
-                                        // failures are not reported.
+                                        // recipients, each with its own message. The first
+                                        // per-recipient failure is returned.
                                         String strEmailIDs = strEmailID + "," + strCC + "," + strBCC;
                                         char[] delimitors = new char[4] { ',', ';', ' ', '|' };
                                         String[] emailids = strEmailIDs.Split(delimitors, StringSplitOptions.RemoveEmptyEntries);
@@ -393,11 +406,13 @@ namespace DorriRia.Processors
                                             KHelper.fnCaptureInfoToLogs("START Process to send email to: " + emailids[n] + " with subject: " + strSubject, false, "");
                                             if (strBodyType.Equals("Html body", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
+                                                String strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
+                                                exceptionMessage = String.IsNullOrEmpty(exceptionMessage) ? strMessage : exceptionMessage;
                                             }
                                             else
                                             {
-                                                exceptionMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
+                                                String strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
+                                                exceptionMessage = String.IsNullOrEmpty(exceptionMessage) ? strMessage : exceptionMessage;
                                             }
                                             KHelper.fnCaptureInfoToLogs("END Process to send email to: " + strEmailID + " with subject: " + strSubject, false, "");
                                             KHelper.fnCaptureInfoToLogs("*********************************************************************", false, "");
@@ -488,10 +503,9 @@ namespace DorriRia.Processors
             {
                 if (bHTML)
                 {
-                    // Bold and strong tags are restyled as spans. The "<a " replacement appears
-                    // twice in the chain, so each link gets the style attribute twice.
-                    strMailBody = strMailBody.Replace("<b>", "<span style=\"color:#4687ff;font-weight:normal;\">").Replace("</b>", "</span>").Replace("<a ", "<a style=\"color:#4687ff;font-weight:normal;\"")
-                        .Replace("<strong>", "<span style=\"color:#4687ff;font-weight:normal;\">").Replace("</strong>", "</span>").Replace("<a ", "<a style=\"color:#4687ff;font-weight:normal;\"");
+                    // Bold and strong tags are restyled as spans, and each link gets the style attribute once.
+                    strMailBody = strMailBody.Replace("<b>", "<span style=\"color:#4687ff;font-weight:normal;\">").Replace("</b>", "</span>").Replace("<a ", "<a style=\"color:#4687ff;font-weight:normal;\" ")
+                        .Replace("<strong>", "<span style=\"color:#4687ff;font-weight:normal;\">").Replace("</strong>", "</span>");
                 }
                 String strHTMLBody = "";
                 if (bHTML)
@@ -539,8 +553,8 @@ namespace DorriRia.Processors
                 {
                     mail.ReplyToList.Add(strSendersEmailAddress);
                     // The envelope address is always the configured default sender. The requested
-                    // sender appears only as the display name and as the Reply-To address.
-                    mail.From = new System.Net.Mail.MailAddress(strSMTPDefaultSenderEmailAddress, strSendersEmailAddress);
+                    // sender's name is the display name, and its address the Reply-To address.
+                    mail.From = new System.Net.Mail.MailAddress(strSMTPDefaultSenderEmailAddress, strSendersName);
                 }
                 else
                 {
@@ -648,6 +662,7 @@ namespace DorriRia.Processors
                         KHelperFunctions.KHelper.fnCaptureInfoToLogs("Failed to send email using the SMTP Server: " + ex.Message, false, "");
                     }
                 }
+                mail.Dispose();
 
                 // Runs whether or not the send succeeded, so a failed send also removes the
                 // attachment file.

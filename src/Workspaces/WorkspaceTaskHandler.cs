@@ -171,18 +171,20 @@ namespace DorriRia.Workspaces
                 // "report.pdf"; a path with no backslash is kept whole because LastIndexOf returns
                 // -1.
                 string strFileName = collabFile.Path.Substring(collabFile.Path.LastIndexOf("\\") + 1);
-                // bEncrypted is not checked; the add below runs on the ".galvolin" path whatever the
-                // encryption result.
+                // The add below runs only on a file that was secured.
                 bool bEncrypted = fnGetEncryptedFile(strSourceFile, collabGrp, strFileName, strSourceFile + ".galvolin");
                 LocalWrapper lw = new LocalWrapper(strIdentity, 0, "");
                 KHelper.fnCaptureInfoToLogs("Adding file to workspaces. " + strSourceFile, false);
-                bool bSuccess = lw.fnAddFileData(strSourceFile + ".galvolin", collabFile, collabGrp, collabEntityObj, true);
-                // The encrypted copy is removed whether or not the add succeeded.
-                File.Delete(strSourceFile + ".galvolin");
+                bool bSuccess = bEncrypted && lw.fnAddFileData(strSourceFile + ".galvolin", collabFile, collabGrp, collabEntityObj, true);
+                // The encrypted copy is removed only once the add succeeded; the source is gone by then.
+                if (bSuccess)
+                {
+                    File.Delete(strSourceFile + ".galvolin");
+                }
                 if (bSuccess == false)
                 {
                     bFlag = false;
-                    KHelper.fnCaptureInfoToLogs("Error while adding the file, Error : " + lw.Error, false);
+                    KHelper.fnCaptureInfoToLogs("Error while adding the file, Error : " + (bEncrypted ? lw.Error : "the file could not be secured"), false);
                 }
             }
             catch (Exception ex)

@@ -1,7 +1,12 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
+using Microsoft.Exchange.WebServices.Data;
 using Xunit;
 
 namespace DorriRia.Tests
@@ -95,7 +100,8 @@ namespace DorriRia.Tests
             fnInvite("ndr");
             fnMail("ndr", fnAddress("ndr"), "Delivery Status Notification", "Remote server returned #5.1.1 user unknown");
             fnInvite("body");
-            fnMail("body", "Bounce Desk <bounces@mailer.example>", "Undeliverable: Quatefen Invitation", "Delivery has failed to these recipients:\r\n  " + fnAddress("body"));
+            fnInvite("body2");
+            fnMail("body", "Bounce Desk <bounces@mailer.example>", "Undeliverable: Quatefen Invitation", "Your message from bounces@mailer.example could not be delivered to these recipients:\r\n  " + fnAddress("body") + "\r\n  " + fnAddress("body2"));
             // only the mail in 511 and Undeliverable deletes keys
             fnInvite("delayed");
             fnMail("delayed", fnAddress("delayed"), "Delayed", "retrying #4.4.1 timeout");
@@ -107,6 +113,7 @@ namespace DorriRia.Tests
             {
                 Assert.True(TestEnv.WaitFor(() => fnIn("Deleted Items", "ndr") && fnIn("Deleted Items", "body")));
                 Assert.Equal(1, Convert.ToInt32(fnNotified("row")));
+                Assert.True(TestEnv.WaitFor(() => !fnKept("body2")));
                 Assert.False(fnKept("row") || fnKept("ndr") || fnKept("body"));
                 Assert.True(fnKept("delayed"));
                 Assert.True(fnIn("Inbox/441", "delayed") && fnIn("Inbox/Ignore", "ignore") && fnIn("Inbox/OutOfOffice", "away") && fnIn("Inbox", "note"));
@@ -117,6 +124,26 @@ namespace DorriRia.Tests
             {
                 service.fnStopService();
             }
+        }
+
+        // A self-signed certificate (CN=exchange.mailer.example), as a default Exchange installation presents it.
+        const string SelfSigned = "MIICIjCCAYugAwIBAgIUcQeqh4HHsePpeFTPDIeLAp3fVZgwDQYJKoZIhvcNAQELBQAwIjEgMB4GA1UEAwwXZXhjaGFuZ2UubWFpbGVyLmV4YW1wbGUwIBcNMjYxMjE0MDkxNjA0WhgPMjEyNjExMjAwOTE2MDRaMCIxIDAeBgNVBAMMF2V4Y2hhbmdlLm1haWxlci5leGFtcGxlMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDNw5QS7K6oxoiq/Uf9EkfEcHDVxNYfnIxc4K5YbzsmidNOkIieDkdk/68OFkAzhZH4fpjVNfrMZYf8Cx9yIEUXyDn5gpUv35I/0BsUHf5yyWcI29oPw4vpiA3v87dkM6f5k52W6X+xEU9iaFVC998TYIEQF/9boeIn3sim2KufrwIDAQABo1MwUTAdBgNVHQ4EFgQUvhwEPQrFeuW0AJGTPUgKMCeHRhkwHwYDVR0jBBgwFoAUvhwEPQrFeuW0AJGTPUgKMCeHRhkwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQDFzwJfC97I7E5EGh4mfSqRm088QUnyueXEFPcIQseb34uJeS4eQxjFEj1i2/kxATlLHRw2U15xFBebKmBRsE5c2ylppmcjh3zFP84Dalj3oi2mqiCYYutIpBO5keUAcUc+ahMc4fVQkETCBpc+Env8H0lV8oDC2loGnYMWj9BWKA==";
+
+        [Fact]
+        public void ExchangeClientsRefuseASelfSignedCertificateAndListAFolderFullerThanTheInbox()
+        {
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(SelfSigned));
+            X509Chain chain = new X509Chain();
+            chain.Build(cert);
+            string strUrl = new MailClient { Username = "bounces@mailer.example", Password = "secret" }.AutodiscoverSettings("bounces@mailer.example");
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(this, cert, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+            KExchangeClientForCron client = new KExchangeClientForCron();
+            Assert.True(client.fnAuthenticateExchangeUser("bounces@mailer.example", "secret", strUrl));
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(this, cert, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+            FolderId folder = client.fnGetFolderByName("511");
+            fnMail("511/one", fnAddress("one"), "Undeliverable:", "#5.1.1");
+            fnMail("511/two", fnAddress("two"), "Undeliverable:", "#5.1.1");
+            Assert.Equal(2, client.fnGetEmailsIn(folder).Count());
         }
 
         static GALVOLINService serviceInDomain;

@@ -55,7 +55,8 @@ namespace DorriRia.Tests
         [Fact]
         public void FailedSendRaisesTriesUpToFiveAndRowsAtFiveAreLeftAlone()
         {
-            long lBad = fnQueue("not an address " + strId, 0);
+            // the reached recipient is not sent to again; the row keeps the one that failed
+            long lBad = fnQueue("d-" + strId + "@eq.example;not an address " + strId, 0);
             long lDone = fnQueue("c-" + strId + "@eq.example", 5);
             GALVOLINService service = TestEnv.StartService();
             try
@@ -64,6 +65,8 @@ namespace DorriRia.Tests
                 System.Threading.Thread.Sleep(2000);
                 Assert.Equal(5, Convert.ToInt32(fnTries(lBad)));
                 Assert.Equal(5, Convert.ToInt32(fnTries(lDone)));
+                Assert.Equal("not an address " + strId, TestEnv.Scalar("quatefen", "SELECT `to` FROM mailqueue WHERE mailqueueid=@p0", lBad));
+                Assert.Equal(1, fnMailsTo("d-" + strId, "eq-" + strId));
                 Assert.Equal(0, fnMailsTo("c-" + strId, "eq-" + strId));
             }
             finally

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml.Linq;
 using Amazon.S3;
 using Newtonsoft.Json.Linq;
@@ -65,7 +66,7 @@ namespace DorriRia.Tests
         {
             string strSender = fnHybridIdentity("hy", "http://127.0.0.1:8085/HybridTools.asmx");
             string strDead = fnHybridIdentity("hydead", "http://127.0.0.1:1/HybridTools.asmx");
-            string strSql = "INSERT INTO mailqueue (`to`, subject, body, additional_data, mailtype, reply_to, senders_name) VALUES (@p0, @p1, @p2, '', 1, @p3, 'Hybrid Sender')";
+            string strSql = "INSERT INTO mailqueue (`to`, subject, body, additional_data, mailtype, reply_to, senders_name) VALUES (@p0, @p1, @p2, '', 1, @p3, 'Hybrid & Sender')";
             TestEnv.Exec("quatefen", strSql, "rcpt-" + strId + "@hy.example", "hy-" + strId, "Body-" + strId, strSender);
             TestEnv.Exec("quatefen", strSql, "dead-" + strId + "@hy.example", "hy-" + strId, "Body-" + strId, strDead);
             GALVOLINService service = TestEnv.StartService();
@@ -74,6 +75,8 @@ namespace DorriRia.Tests
                 Assert.True(TestEnv.WaitFor(() => TestEnv.Scalar("quatefen", "SELECT 1 FROM mailqueue WHERE reply_to=@p0", strSender) == null));
                 XElement mail = fnHybridCalls("fnSendEmail").Select(c => fnDecrypt((string)c["contents"])).Where(s => s.Contains("hy-" + strId)).Select(XElement.Parse).Single();
                 Assert.Equal(strSender, (string)mail.Element("from_email"));
+                Assert.Equal("Hybrid & Sender", (string)mail.Element("from_name"));
+                Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
                 Assert.Equal("rcpt-" + strId + "@hy.example", (string)mail.Element("to"));
                 Assert.Equal("Body-" + strId, fnDecrypt((string)mail.Element("body")));
                 Assert.True(TestEnv.WaitFor(() => Convert.ToInt32(TestEnv.Scalar("quatefen", "SELECT no_of_tries FROM mailqueue WHERE reply_to=@p0", strDead)) >= 1));

@@ -71,6 +71,8 @@ namespace DorriRia.Tests
         {
             string strFile = TempFile + ".json";
             File.WriteAllText(strFile, fnEncrypt(new JObject { ["recipient"] = A("file"), ["body"] = "File-" + strId }));
+            long lNoPath = fnQueue("$FILE$");
+            long lSplit = fnQueue(fnEncrypt(new JObject { ["recipient"] = "not-an-address," + A("split"), ["split_email_to_recipients"] = "true", ["body"] = "Split" }));
             long lFile = fnQueue("$FILE$|" + strFile);
             long lBad = fnQueue("not-encrypted-" + strId);
             GALVOLINService service = TestEnv.StartService();
@@ -85,6 +87,10 @@ namespace DorriRia.Tests
             }
             Assert.Equal(1, Convert.ToInt32(fnColumn("failed_count", lBad)));
             Assert.Equal("Can not decrypt email json.", fnColumn("failure_message", lBad));
+            Assert.Equal("Can not decrypt email json.", fnColumn("failure_message", lNoPath));
+            // in split mode one failed recipient fails the item, whichever recipient comes last
+            Assert.Equal(1, Convert.ToInt32(fnColumn("failed_count", lSplit)));
+            Assert.Equal(1, EmailQueueTests.fnMailsTo(A("split"), Contents));
             Assert.Null(fnColumn("failed_count", lFile));
             Assert.False(File.Exists(strFile));
             Assert.Equal(1, EmailQueueTests.fnMailsTo(A("file"), "File-" + strId));

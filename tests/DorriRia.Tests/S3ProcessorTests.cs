@@ -61,6 +61,9 @@ namespace DorriRia.Tests
                 s3.PutObject(new Amazon.S3.Model.PutObjectRequest { BucketName = "quatefeneu", Key = Identity + "/Emails/r.galvolin.revoked", ContentBody = "R" });
             }
             string strMissing = "gone@gone-" + strId + ".example/Emails/m.galvolin";
+            // a row whose event time is no date is a failed try, and the rows after it are still imported
+            string strNoDate = "nodate@nodate-" + strId + ".example/Emails/n.galvolin";
+            TestEnv.Exec("quatefenmails", "INSERT INTO s3files (`key`, eventtime, filesize) VALUES (@p0, '0000-00-00 00:00:00', 10)", strNoDate);
             fnAddFile("s3files", Identity.Replace("@", "%40") + "/Emails/a.galvolin", 10);
             fnAddFile("s3files", Identity + "/Emails/r.galvolin", 10);
             fnAddFile("s3files", strMissing, 10);
@@ -71,7 +74,8 @@ namespace DorriRia.Tests
             {
                 Assert.True(TestEnv.WaitFor(() => Convert.ToInt32(TestEnv.Scalar("quatefenmails", "SELECT COUNT(*) FROM s3files WHERE `key` LIKE @p0", "%" + Domain + "%")) == 0
                     && fnFileColumn("s3myfolderfiles", "id", Identity + "/MyFolder/f.txt") == null
-                    && Convert.ToInt32(fnFileColumn("s3files", "processed", strMissing)) >= 1));
+                    && Convert.ToInt32(fnFileColumn("s3files", "processed", strMissing)) >= 1
+                    && Convert.ToInt32(fnFileColumn("s3files", "processed", strNoDate)) >= 1));
                 string strPath = (string)TestEnv.Scalar("quatefenmails", "SELECT path FROM gwa_entries WHERE s3_key=@p0", Identity + "/Emails/a.galvolin");
                 Assert.Equal("A-" + strId, File.ReadAllText(strPath));
                 Assert.NotNull(TestEnv.Scalar("quatefenmails", "SELECT path FROM gwa_entries WHERE s3_key=@p0 AND identity=@p1", Identity + "/Emails/r.galvolin.revoked", Identity));

@@ -112,8 +112,14 @@ namespace DorriRia.Tests
             string strSrc = fnSource("report.txt", "kept");
             string strMissing = fnDropTask("ws6-missing-" + strId, strSrc + ".nope");
             string strNoEntity = fnDropTask("ws6-noentity-" + strId, strSrc, false);
+            // a file stands where the entity's folder goes, so the add fails after securing
+            string strSecured = fnSource("secured.txt", "secured " + strId);
+            string strEntityFolder = Path.GetDirectoryName(WorkspaceFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(strEntityFolder));
+            File.WriteAllText(strEntityFolder, "");
+            string strAddFails = fnDropTask("ws6-addfails-" + strId, strSecured);
             string strFailed = Path.Combine(strQueue, "Failed");
-            var aTasks = new[] { Tuple.Create("ws6-missing-" + strId, strMissing), Tuple.Create("ws6-noentity-" + strId, strNoEntity) };
+            var aTasks = new[] { Tuple.Create("ws6-missing-" + strId, strMissing), Tuple.Create("ws6-noentity-" + strId, strNoEntity), Tuple.Create("ws6-addfails-" + strId, strAddFails) };
             fnRun(() => Array.TrueForAll(aTasks, t => !File.Exists(Path.Combine(strQueue, t.Item1))));
             foreach (var t in aTasks)
             {
@@ -124,6 +130,8 @@ namespace DorriRia.Tests
             // No entity fails before securing, so the source stays.
             Assert.True(File.Exists(strSrc));
             Assert.False(File.Exists(WorkspaceFile));
+            // the secured copy is kept when the add fails
+            Assert.Equal("secured " + strId, fnOpen(strSecured + ".galvolin"));
         }
 
         [Fact]
