@@ -290,7 +290,7 @@ namespace DorriRia
                 FolderId fldFolder = fnGetFolderByName(strFolderName);
                 Folder drinboxFolder1 = Folder.Bind(service, fldFolder);
                 int folderItemCount = drinboxFolder1.TotalCount;
-                ItemView iv = new ItemView(folderItemCount);
+                ItemView iv = new ItemView(Math.Max(folderItemCount, 1));
                 iv.PropertySet = new PropertySet(BasePropertySet.IdOnly);
                 FindItemsResults<Item> items = service.FindItems(fldFolder, "", iv);
                 if (items != null && items.TotalCount > 0)

@@ -27,6 +27,8 @@ namespace DorriRia.Processors
 
         String strAWSLoginID = "";
         String strAWSPassword = "";
+        // Set by a split send that missed some recipients: the item's data for its next try, which goes to them only.
+        String strRetryData = "";
         /// <summary>
         /// Main polling loop. AWS credentials are read once at start, so changes to the aws table
         /// need a restart. Any exception outside the per-pass try ends the loop and the method
@@ -168,6 +170,20 @@ namespace DorriRia.Processors
                                     cmd.Parameters.Add("@msg", MySql.Data.MySqlClient.MySqlDbType.String).Value = isSendMail;
 
                                     cmd.ExecuteNonQuery();
+                                    if (String.IsNullOrEmpty(strRetryData) == false)
+                                    {
+                                        if (String.IsNullOrEmpty(strPath) == false)
+                                        {
+                                            File.WriteAllText(strPath, strRetryData);
+                                        }
+                                        else
+                                        {
+                                            MySqlCommand cmdData = new MySqlCommand("UPDATE mailqueue_optimised SET data=@data WHERE mailqueue_optimised_id=@mailqueueid", connection);
+                                            cmdData.Parameters.Add("@mailqueueid", MySql.Data.MySqlClient.MySqlDbType.Int64).Value = item.lMailQueueItemId;
+                                            cmdData.Parameters.Add("@data", MySql.Data.MySqlClient.MySqlDbType.LongText).Value = strRetryData;
+                                            cmdData.ExecuteNonQuery();
+                                        }
+                                    }
                                     if (item.nFailedCount == 5)
                                     {
                                         KHelper.fnCaptureExceptionToLogs("DorriRia - EmailQueueSender", "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), null, "The Email Queue Sender has tried sending emails 5 times and since its not able to send the email, there might be a problem somewhere. Hence this email will not be tried unless the count of tries is made to 0", "");
@@ -215,6 +231,7 @@ namespace DorriRia.Processors
         public String fnSendEmail(String contents)
         {
             String exceptionMessage = "";
+            strRetryData = "";
             try
             {
                 KHelper.fnCaptureInfoToLogs("Send Email Function Initiated with contents", false, "");
@@ -396,26 +413,39 @@ namespace DorriRia.Processors
                                     {
                                         // In split mode, CC and BCC addresses become separate To
                                         // recipients, each with its own message. The first
-                                        // per-recipient failure is returned.
+                                        // per-recipient failure is returned, and the next try goes
+                                        // to the recipients that failed only.
                                         String strEmailIDs = strEmailID + "," + strCC + "," + strBCC;
                                         char[] delimitors = new char[4] { ',', ';', ' ', '|' };
                                         String[] emailids = strEmailIDs.Split(delimitors, StringSplitOptions.RemoveEmptyEntries);
+                                        String strFailedIDs = "";
                                         for (int n = 0; n < emailids.Length; n++)
                                         {
                                             KHelper.fnCaptureInfoToLogs("*********************************************************************", false, "");
                                             KHelper.fnCaptureInfoToLogs("START Process to send email to: " + emailids[n] + " with subject: " + strSubject, false, "");
+                                            String strMessage = "";
                                             if (strBodyType.Equals("Html body", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                String strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
-                                                exceptionMessage = String.IsNullOrEmpty(exceptionMessage) ? strMessage : exceptionMessage;
+                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
                                             }
                                             else
                                             {
-                                                String strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
+                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
+                                            }
+                                            if (String.IsNullOrEmpty(strMessage) == false)
+                                            {
                                                 exceptionMessage = String.IsNullOrEmpty(exceptionMessage) ? strMessage : exceptionMessage;
+                                                strFailedIDs = strFailedIDs + emailids[n] + ",";
                                             }
                                             KHelper.fnCaptureInfoToLogs("END Process to send email to: " + strEmailID + " with subject: " + strSubject, false, "");
                                             KHelper.fnCaptureInfoToLogs("*********************************************************************", false, "");
+                                        }
+                                        if (strFailedIDs.Length > 0)
+                                        {
+                                            jEmailSender["recipient"] = strFailedIDs.TrimEnd(',');
+                                            jEmailSender["cc"] = "";
+                                            jEmailSender["bcc"] = "";
+                                            strRetryData = KSecure.SymmIOS.Encrypt(jEmailSender.ToString(), KSecure.Constants.HYBRIDEMAILKEY);
                                         }
                                         if (File.Exists(strFileName1))
                                         {

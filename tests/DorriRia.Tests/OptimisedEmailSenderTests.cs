@@ -88,9 +88,12 @@ namespace DorriRia.Tests
             Assert.Equal(1, Convert.ToInt32(fnColumn("failed_count", lBad)));
             Assert.Equal("Can not decrypt email json.", fnColumn("failure_message", lBad));
             Assert.Equal("Can not decrypt email json.", fnColumn("failure_message", lNoPath));
-            // in split mode one failed recipient fails the item, whichever recipient comes last
+            // in split mode one failed recipient fails the item, whichever comes last, and only it is tried again
             Assert.Equal(1, Convert.ToInt32(fnColumn("failed_count", lSplit)));
             Assert.Equal(1, EmailQueueTests.fnMailsTo(A("split"), Contents));
+            string strRetry = "";
+            KSecure.SymmIOS.Decrypt((string)fnColumn("data", lSplit), KSecure.Constants.HYBRIDEMAILKEY, ref strRetry);
+            Assert.Equal("not-an-address", (string)JObject.Parse(strRetry)["recipient"]);
             Assert.Null(fnColumn("failed_count", lFile));
             Assert.False(File.Exists(strFile));
             Assert.Equal(1, EmailQueueTests.fnMailsTo(A("file"), "File-" + strId));
