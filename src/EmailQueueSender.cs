@@ -67,12 +67,11 @@ namespace DorriRia
                         {
                             if (m.no_of_tries < 5)
                             {
-                                bool bMailSent = false;
                                 // Recipients not reached stay in the row for the next try; those reached are not sent again.
                                 string strFailedTo = "";
                                 foreach (string strTo in m.to.Split(';'))
                                 {
-                                    bMailSent = false;
+                                    bool bMailSent = false;
                                     try
                                     {
                                         //we need to check if this is a hybrid email that need to be sent via the new format or direct smtp, but this will only affect emails that are not from the notification addresses
