@@ -45,37 +45,37 @@ namespace DorriRia
         public void fnExecuteBounceChecking()
         {
             AutoResetEvent oAutoEvent = new AutoResetEvent(false);
-            MySqlConnection connectionMain = null,connection_quatefenmail = null;
+            MySqlConnection connection_quatefenmail = null,connectionMain = null;
             try
             {
                 string connectionStringMail = ConfigReader.ConfigReader.fnReadConnectionString("quatefenmaildb");
                 string connectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefendb");
-                connectionMain = new MySqlConnection(connectionStringMail);
-                connectionMain.Open();
-                connection_quatefenmail = new MySqlConnection(connectionString);
+                connection_quatefenmail = new MySqlConnection(connectionStringMail);
                 connection_quatefenmail.Open();
+                connectionMain = new MySqlConnection(connectionString);
+                connectionMain.Open();
                 while (parent.BServiceStarted) //when you stop the agent service parent.BServiceStarted will be false
                 {
                     try
                     {
                         //Ping is issued to check if connection is alive if it is not opened then we are not able to ping the database and the connection will be closed and reopened
-                        if (!connectionMain.Ping())
-                        {
-                            connectionMain.Close();
-                            connectionMain = null;
-                            connectionMain = new MySqlConnection(connectionStringMail);
-                            connectionMain.Open();
-                        }
-                        //similarly ping is used to check the gk databse also
                         if (!connection_quatefenmail.Ping())
                         {
                             connection_quatefenmail.Close();
                             connection_quatefenmail = null;
-                            connection_quatefenmail = new MySqlConnection(connectionString);
+                            connection_quatefenmail = new MySqlConnection(connectionStringMail);
                             connection_quatefenmail.Open();
                         }
-                        fnCheckMailQueue(connectionMain,connection_quatefenmail);
-                        fnCheckEmailResponses(connection_quatefenmail); //checking for emails                        
+                        //similarly ping is used to check the gk databse also
+                        if (!connectionMain.Ping())
+                        {
+                            connectionMain.Close();
+                            connectionMain = null;
+                            connectionMain = new MySqlConnection(connectionString);
+                            connectionMain.Open();
+                        }
+                        fnCheckMailQueue(connection_quatefenmail,connectionMain);
+                        fnCheckEmailResponses(connectionMain); //checking for emails                        
                     }
                     catch(Exception e)
                     {
@@ -90,15 +90,15 @@ namespace DorriRia
             }
             finally
             {
-                if (connectionMain != null)
-                {
-                    connectionMain.Close();
-                    connectionMain = null;
-                }
                 if (connection_quatefenmail != null)
                 {
                     connection_quatefenmail.Close();
                     connection_quatefenmail = null;
+                }
+                if (connectionMain != null)
+                {
+                    connectionMain.Close();
+                    connectionMain = null;
                 }
             }
         }
@@ -261,9 +261,9 @@ namespace DorriRia
                         dsRecord = null;
                     }
 
-                    MySqlCommand cmd2 = new MySqlCommand("DELETE from keysdata WHERE keys_id like @keys_id", connectionMain);
-                    cmd2.Parameters.Add("@keys_id", MySqlDbType.Int64).Value = keys_id;
-                    if (cmd2.ExecuteNonQuery() > 0)
+                    MySqlCommand cmdDelete = new MySqlCommand("DELETE from keysdata WHERE keys_id like @keys_id", connectionMain);
+                    cmdDelete.Parameters.Add("@keys_id", MySqlDbType.Int64).Value = keys_id;
+                    if (cmdDelete.ExecuteNonQuery() > 0)
                     {
                         if (strEncryptionKey != null && strPrivateKey != null)
                         {
@@ -426,28 +426,28 @@ namespace DorriRia
                                     if (client.fnGetEmailCount() > 0)
                                     {
                                         FindItemsResults<Item> findResultsUndeliverable = client.fnGetEmailsInInbox(bounceSubject, ItemSchema.Subject);
-                                        List<ItemId> lstItemIDToIgnoreFolderUndeliverableoutlook = new List<ItemId>();
+                                        List<ItemId> lstItemIDToUndeliverableFolder = new List<ItemId>();
                                         if (findResultsUndeliverable != null && findResultsUndeliverable.TotalCount > 0)
                                         {
                                             foreach (Item itemsUndeliverable in findResultsUndeliverable)
                                             {
-                                                lstItemIDToIgnoreFolderUndeliverableoutlook.Add(itemsUndeliverable.Id);
+                                                lstItemIDToUndeliverableFolder.Add(itemsUndeliverable.Id);
                                             }
 
-                                            client.service.MoveItems(lstItemIDToIgnoreFolderUndeliverableoutlook, folderundeliverable);
+                                            client.service.MoveItems(lstItemIDToUndeliverableFolder, folderundeliverable);
                                         }
 
 
                                         //check via items
                                         findResultsUndeliverable = client.fnGetEmailsInInbox(bounceSubject, ItemSchema.Body);
-                                        lstItemIDToIgnoreFolderUndeliverableoutlook = new List<ItemId>();
+                                        lstItemIDToUndeliverableFolder = new List<ItemId>();
                                         if (findResultsUndeliverable != null && findResultsUndeliverable.TotalCount > 0)
                                         {
                                             foreach (Item itemsUndeliverable in findResultsUndeliverable)
                                             {
-                                                lstItemIDToIgnoreFolderUndeliverableoutlook.Add(itemsUndeliverable.Id);
+                                                lstItemIDToUndeliverableFolder.Add(itemsUndeliverable.Id);
                                             }
-                                            client.service.MoveItems(lstItemIDToIgnoreFolderUndeliverableoutlook, folderundeliverable);
+                                            client.service.MoveItems(lstItemIDToUndeliverableFolder, folderundeliverable);
                                         }
                                     }
                                 }
@@ -475,9 +475,9 @@ namespace DorriRia
                                         List<ItemId> lstItemIDTofolderOutOfOffice = new List<ItemId>();
                                         if (findResultsOutOfOfficeMails != null && findResultsOutOfOfficeMails.TotalCount > 0)
                                         {
-                                            foreach (Item items511 in findResultsOutOfOfficeMails)
+                                            foreach (Item itemsOutOfOffice in findResultsOutOfOfficeMails)
                                             {
-                                                lstItemIDTofolderOutOfOffice.Add(items511.Id);
+                                                lstItemIDTofolderOutOfOffice.Add(itemsOutOfOffice.Id);
                                             }
                                             client.service.MoveItems(lstItemIDTofolderOutOfOffice, folderOutOfOffice);
                                         }
@@ -513,15 +513,13 @@ namespace DorriRia
         {
             try
             { 
-                FolderId folderid97 = client.fnGetFolderByName(strFolderName);
-                Folder folder20 = Folder.Bind(client.service, folderid97);
-                if (folder20.TotalCount > 0)
+                FolderId folderId = client.fnGetFolderByName(strFolderName);
+                Folder folder = Folder.Bind(client.service, folderId);
+                if (folder.TotalCount > 0)
                 {
-                    ItemView iv = new ItemView(folder20.TotalCount);
+                    ItemView iv = new ItemView(folder.TotalCount);
                     iv.PropertySet = new PropertySet(BasePropertySet.IdOnly);
-                    FindItemsResults<Item> findResultsSearchFilterOutlook = client.service.FindItems(folderid97, "", iv);
-
-                    List<ItemId> lstItemIDToDeletionOutLook = new List<ItemId>();
+                    FindItemsResults<Item> findResultsSearchFilterOutlook = client.service.FindItems(folderId, "", iv);
 
                     if (findResultsSearchFilterOutlook != null && findResultsSearchFilterOutlook.TotalCount > 0)
                     {
@@ -591,9 +589,9 @@ namespace DorriRia
                     {
                         Int64 user_master_id = -1;
                         strDomain = strDomain.Trim();
-                        MySqlCommand cmdMail = new MySqlCommand("SELECT user_master_id from domains WHERE domain=@domain", connection);
-                        cmdMail.Parameters.Add("@domain", MySqlDbType.VarChar).Value = strDomain;
-                        dsRecord = cmdMail.ExecuteReader();
+                        MySqlCommand cmdDomain = new MySqlCommand("SELECT user_master_id from domains WHERE domain=@domain", connection);
+                        cmdDomain.Parameters.Add("@domain", MySqlDbType.VarChar).Value = strDomain;
+                        dsRecord = cmdDomain.ExecuteReader();
 
                         if (dsRecord.Read())
                         {
@@ -607,9 +605,9 @@ namespace DorriRia
 
                         if (user_master_id != -1)
                         {
-                            MySqlCommand cmdMail2 = new MySqlCommand("SELECT * FROM onsite_configuration WHERE user_master_id=@user_master_id", connection);
-                            cmdMail2.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = user_master_id;
-                            dsRecord = cmdMail2.ExecuteReader();
+                            MySqlCommand cmdConfig = new MySqlCommand("SELECT * FROM onsite_configuration WHERE user_master_id=@user_master_id", connection);
+                            cmdConfig.Parameters.Add("@user_master_id", MySqlDbType.Int64).Value = user_master_id;
+                            dsRecord = cmdConfig.ExecuteReader();
 
                             if (dsRecord.Read())
                             {
@@ -670,10 +668,10 @@ namespace DorriRia
                 };
                 strWebServicesURL = mailClient.AutodiscoverSettings(strEmail);
             }
-            catch (Exception eeeee)
+            catch (Exception e)
             {
-                Console.WriteLine(eeeee.Message);
-                KHelper.fnCaptureExceptionToLogs("DorriRia", "Application", MethodBase.GetCurrentMethod().ToString(), eeeee);
+                Console.WriteLine(e.Message);
+                KHelper.fnCaptureExceptionToLogs("DorriRia", "Application", MethodBase.GetCurrentMethod().ToString(), e);
             }
             return strWebServicesURL;
         }
