@@ -28,21 +28,21 @@ namespace DorriRia
             var myEvent = new AutoResetEvent(false);
             MySqlDataReader readerCmd = null;
             MySqlConnection connectionMailDB = null;
-            MySqlConnection connectionMailDB_MED = null;
+            MySqlConnection connectionMailDBWriter = null;
             MySqlConnection connectionMainDB = null;
             
             try
             {
-                string strMainConnstring = ConfigReader.ConfigReader.fnReadConnectionString("quatefenmaildb");
+                string strMailConnstring = ConfigReader.ConfigReader.fnReadConnectionString("quatefenmaildb");
                 string strQuateFenDBConnstring = ConfigReader.ConfigReader.fnReadConnectionString("quatefendb");
 
-                connectionMailDB = new MySqlConnection(strMainConnstring);
+                connectionMailDB = new MySqlConnection(strMailConnstring);
                 connectionMailDB.Open();
                 // A second connection to the same mail database is needed. The first connection
                 // holds an open reader while rows are read, and MySQL allows one reader per
-                // connection. Writes made during a read must go through _MED.
-                connectionMailDB_MED = new MySqlConnection(strMainConnstring);
-                connectionMailDB_MED.Open();
+                // connection. Writes made during a read must go through the writer.
+                connectionMailDBWriter = new MySqlConnection(strMailConnstring);
+                connectionMailDBWriter.Open();
                 connectionMainDB = new MySqlConnection(strQuateFenDBConnstring);
                 connectionMainDB.Open();
                 while (parent.BServiceStarted)
@@ -54,15 +54,15 @@ namespace DorriRia
                         {
                             connectionMailDB.Close();
                             connectionMailDB = null;
-                            connectionMailDB = new MySqlConnection(strMainConnstring);
+                            connectionMailDB = new MySqlConnection(strMailConnstring);
                             connectionMailDB.Open();
                         }
-                        if (false == connectionMailDB_MED.Ping())
+                        if (false == connectionMailDBWriter.Ping())
                         {
-                            connectionMailDB_MED.Close();
-                            connectionMailDB_MED = null;
-                            connectionMailDB_MED = new MySqlConnection(strMainConnstring);
-                            connectionMailDB_MED.Open();
+                            connectionMailDBWriter.Close();
+                            connectionMailDBWriter = null;
+                            connectionMailDBWriter = new MySqlConnection(strMailConnstring);
+                            connectionMailDBWriter.Open();
                         }
                         if(false==connectionMainDB.Ping())
                         {
@@ -97,18 +97,18 @@ namespace DorriRia
                         string strQuery = "SELECT * FROM s3files where processed <5 and filesize!=0";
                         readerCmd=new MySqlCommand(strQuery,connectionMailDB).ExecuteReader();
                         string strEntriesToRemove = "";
-                        string strEmailEntriesTemp_MED = "";
+                        string strEntriesToRetry = "";
                         string strMyFolderEntriesToRemove = "";
-                        string strMyFolderEntriesTemp_MED = "";
+                        string strMyFolderEntriesToRetry = "";
                         while (readerCmd.Read())
                         {                           
                             KHelper.fnCaptureInfoToLogs("DorriRia - S3Processor - Processing file: " + readerCmd["key"].ToString());
-                            // Uses the _MED and main connections because connectionMailDB is busy
+                            // Uses the writer and main connections because connectionMailDB is busy
                             // with this reader.
                             bool bRegistered = false;
                             try
                             {
-                                bRegistered = fnRegisterFile(readerCmd["key"].ToString(), strLoginID, strPassword, readerCmd["eventtime"].ToString(), connectionMailDB_MED, connectionMainDB);
+                                bRegistered = fnRegisterFile(readerCmd["key"].ToString(), strLoginID, strPassword, readerCmd["eventtime"].ToString(), connectionMailDBWriter, connectionMainDB);
                             }
                             catch (Exception ex)
                             {
@@ -124,7 +124,7 @@ namespace DorriRia
                             }
                             else
                             {
-                                strEmailEntriesTemp_MED = strEmailEntriesTemp_MED + readerCmd["id"].ToString() + ",";
+                                strEntriesToRetry = strEntriesToRetry + readerCmd["id"].ToString() + ",";
                             }
                         }
 
@@ -152,7 +152,7 @@ namespace DorriRia
                             }
                             else
                             {
-                                strMyFolderEntriesTemp_MED = strMyFolderEntriesTemp_MED + readerCmd["id"].ToString() + ",";
+                                strMyFolderEntriesToRetry = strMyFolderEntriesToRetry + readerCmd["id"].ToString() + ",";
                             }
                         }
 
@@ -173,11 +173,11 @@ namespace DorriRia
                             deleteCmd.ExecuteNonQuery();
                         }
 
-                        if (string.IsNullOrEmpty(strEmailEntriesTemp_MED) == false)
+                        if (string.IsNullOrEmpty(strEntriesToRetry) == false)
                         {
-                            strEmailEntriesTemp_MED = strEmailEntriesTemp_MED.TrimEnd(',');
+                            strEntriesToRetry = strEntriesToRetry.TrimEnd(',');
                             //Increment processing count
-                            MySqlCommand updateCmd = new MySqlCommand("update quatefenmails.s3files set processed=processed+1 where id in (" + strEmailEntriesTemp_MED + ");", connectionMailDB);
+                            MySqlCommand updateCmd = new MySqlCommand("update quatefenmails.s3files set processed=processed+1 where id in (" + strEntriesToRetry + ");", connectionMailDB);
                             updateCmd.ExecuteNonQuery();
                         }
 
@@ -188,11 +188,11 @@ namespace DorriRia
                             deleteCmd.ExecuteNonQuery();
                         }
 
-                        if (string.IsNullOrEmpty(strMyFolderEntriesTemp_MED) == false)
+                        if (string.IsNullOrEmpty(strMyFolderEntriesToRetry) == false)
                         {
-                            strMyFolderEntriesTemp_MED = strMyFolderEntriesTemp_MED.TrimEnd(',');
+                            strMyFolderEntriesToRetry = strMyFolderEntriesToRetry.TrimEnd(',');
                             //Increment processing count
-                            MySqlCommand updateCmd = new MySqlCommand("update quatefenmails.s3myfolderfiles set processed=processed+1 where id in (" + strMyFolderEntriesTemp_MED + ");", connectionMailDB);
+                            MySqlCommand updateCmd = new MySqlCommand("update quatefenmails.s3myfolderfiles set processed=processed+1 where id in (" + strMyFolderEntriesToRetry + ");", connectionMailDB);
                             updateCmd.ExecuteNonQuery();
                         }
 
@@ -204,16 +204,16 @@ namespace DorriRia
                             if(fnUploadDomainEntry(readerCmd["domain"].ToString(), readerCmd["email"].ToString(), readerCmd["gwaentry"].ToString(), readerCmd["hybrid_point_url"].ToString()) == true)
                             {
                                 //Dispatch was a success
-                                MySqlCommand cmdDelete = new MySqlCommand("DELETE FROM domain_uploads where domain_uploads_id=@domain_uploads_id;", connectionMailDB_MED);
+                                MySqlCommand cmdDelete = new MySqlCommand("DELETE FROM domain_uploads where domain_uploads_id=@domain_uploads_id;", connectionMailDBWriter);
                                 cmdDelete.Parameters.AddWithValue("@domain_uploads_id", readerCmd["domain_uploads_id"].ToString());
                                 cmdDelete.ExecuteNonQuery();
                             }
                             else
                             {
                                 //Dispatch failed.. so mark it as status=1
-                                MySqlCommand cmdDelete = new MySqlCommand("UPDATE domain_uploads set status=1 where domain_uploads_id=@domain_uploads_id;", connectionMailDB_MED);
-                                cmdDelete.Parameters.AddWithValue("@domain_uploads_id", readerCmd["domain_uploads_id"].ToString());
-                                cmdDelete.ExecuteNonQuery();
+                                MySqlCommand cmdUpdate = new MySqlCommand("UPDATE domain_uploads set status=1 where domain_uploads_id=@domain_uploads_id;", connectionMailDBWriter);
+                                cmdUpdate.Parameters.AddWithValue("@domain_uploads_id", readerCmd["domain_uploads_id"].ToString());
+                                cmdUpdate.ExecuteNonQuery();
                             }
                         }
 
@@ -254,10 +254,10 @@ namespace DorriRia
                     connectionMailDB.Close();
                     connectionMailDB = null;
                 }
-                if(connectionMailDB_MED != null)
+                if(connectionMailDBWriter != null)
                 {
-                    connectionMailDB_MED.Close();
-                    connectionMailDB_MED = null;
+                    connectionMailDBWriter.Close();
+                    connectionMailDBWriter = null;
                 }
                 if(connectionMainDB!=null)
                 {
@@ -283,12 +283,11 @@ namespace DorriRia
                 strKey = strKey.Replace("%2D", "-");
 
 
-                string strTemp = strKey;
-                if (strTemp.StartsWith("/"))
+                if (strKey.StartsWith("/"))
                 {
-                    strTemp = strTemp.TrimStart('/');    
+                    strKey = strKey.TrimStart('/');    
                 }
-                string[] strParts = strTemp.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] strParts = strKey.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (strParts.Length > 2)
                 {
                     string strEmail = strParts[0];
