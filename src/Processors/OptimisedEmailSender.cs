@@ -48,8 +48,7 @@ namespace DorriRia.Processors
                 String strquatefenmaildb = ConfigReader.ConfigReader.fnReadConnectionString("quatefenmaildb");
         
 
-                MySqlConnection mailconnection = null;
-                mailconnection = new MySqlConnection(strquatefenmaildb);
+                MySqlConnection mailconnection = new MySqlConnection(strquatefenmaildb);
                 mailconnection.Open();
                 // Only the first row of the aws table is used. If there are no rows, the
                 // credentials stay empty and uploads are skipped.
@@ -119,12 +118,12 @@ namespace DorriRia.Processors
                                 if (item.strData.StartsWith("$FILE$"))
                                 {
                                     ///File could be large... So we are putting it in a file..
-                                    string[] strQuatefenPath1 = item.strData.Split('|');
-                                    if (strQuatefenPath1.Length > 1)
+                                    string[] strFileParts = item.strData.Split('|');
+                                    if (strFileParts.Length > 1)
                                     {
                                         // The file is only removed after a successful send, so a
                                         // failed item keeps its file for the next retry.
-                                        strPath = strQuatefenPath1[1];
+                                        strPath = strFileParts[1];
                                         if (File.Exists(strPath) == true)
                                         {
                                             item.strData = File.ReadAllText(strPath);
@@ -136,8 +135,8 @@ namespace DorriRia.Processors
                                 KHelper.fnCaptureInfoToLogs("Working with: From : " + item.strSender + " To: " + item.strRecipients, false, "");
                                 // An empty string means success. Any other value is the failure
                                 // message stored in failure_message.
-                                String isSendMail = this.fnSendEmail(item.strData);
-                                if (String.IsNullOrEmpty(isSendMail) == true)
+                                String strFailureMessage = this.fnSendEmail(item.strData);
+                                if (String.IsNullOrEmpty(strFailureMessage) == true)
                                 {
                                     ///Success
                                     MySqlCommand cmd = new MySqlCommand("DELETE from mailqueue_optimised WHERE mailqueue_optimised_id=@mailqueueid", connection);
@@ -167,7 +166,7 @@ namespace DorriRia.Processors
                                     MySqlCommand cmd = new MySqlCommand("UPDATE mailqueue_optimised SET failed_count=@no_of_tries,failure_message = @msg WHERE mailqueue_optimised_id=@mailqueueid", connection);
                                     cmd.Parameters.Add("@mailqueueid", MySql.Data.MySqlClient.MySqlDbType.Int64).Value = item.lMailQueueItemId;
                                     cmd.Parameters.Add("@no_of_tries", MySql.Data.MySqlClient.MySqlDbType.Int64).Value = item.nFailedCount;
-                                    cmd.Parameters.Add("@msg", MySql.Data.MySqlClient.MySqlDbType.String).Value = isSendMail;
+                                    cmd.Parameters.Add("@msg", MySql.Data.MySqlClient.MySqlDbType.String).Value = strFailureMessage;
 
                                     cmd.ExecuteNonQuery();
                                     if (String.IsNullOrEmpty(strRetryData) == false)
@@ -388,7 +387,7 @@ namespace DorriRia.Processors
                                 if (!String.IsNullOrEmpty(strEmailID))
                                 {
                                     String strAttachmentFileName = Path.GetTempPath();
-                                    String strFileName1 = "";
+                                    String strAttachmentPath = "";
                                     if (!String.IsNullOrEmpty(strFileName))
                                     {
                                         Path.Combine(strAttachmentFileName, strFileName);
@@ -403,8 +402,8 @@ namespace DorriRia.Processors
                                             // Keeps the attachment inside the temp folder. A
                                             // filename that resolves outside it throws, and the
                                             // item is recorded as a failure.
-                                            strFileName1 = fnGetPathInsideFolder(strAttachmentFileName, strFileName);
-                                            File.WriteAllBytes(strFileName1, binaryData);
+                                            strAttachmentPath = fnGetPathInsideFolder(strAttachmentFileName, strFileName);
+                                            File.WriteAllBytes(strAttachmentPath, binaryData);
                                         }
                                     }
                                     KHelper.fnCaptureInfoToLogs("got all parameteres.", false, "");
@@ -426,11 +425,11 @@ namespace DorriRia.Processors
                                             String strMessage = "";
                                             if (strBodyType.Equals("Html body", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
+                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strAttachmentPath, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, false);
                                             }
                                             else
                                             {
-                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
+                                                strMessage = fnSendEmail(emailids[n], strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strAttachmentPath, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, false);
                                             }
                                             if (String.IsNullOrEmpty(strMessage) == false)
                                             {
@@ -447,11 +446,11 @@ namespace DorriRia.Processors
                                             jEmailSender["bcc"] = "";
                                             strRetryData = KSecure.SymmIOS.Encrypt(jEmailSender.ToString(), KSecure.Constants.HYBRIDEMAILKEY);
                                         }
-                                        if (File.Exists(strFileName1))
+                                        if (File.Exists(strAttachmentPath))
                                         {
                                             try
                                             {
-                                                File.Delete(strFileName1);
+                                                File.Delete(strAttachmentPath);
                                             }
                                             catch (Exception)
                                             {
@@ -466,20 +465,20 @@ namespace DorriRia.Processors
                                         KHelper.fnCaptureInfoToLogs("START Process to send email to: " + strEmailID + " with subject: " + strSubject, false, "");
                                         if (strBodyType.Equals("Html body", StringComparison.OrdinalIgnoreCase))
                                         {
-                                            exceptionMessage = fnSendEmail(strEmailID, strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, true, strCC, strBCC);
+                                            exceptionMessage = fnSendEmail(strEmailID, strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strAttachmentPath, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, true, true, strCC, strBCC);
                                         }
                                         else
                                         {
-                                            exceptionMessage = fnSendEmail(strEmailID, strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strFileName1, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, true, strCC, strBCC);
+                                            exceptionMessage = fnSendEmail(strEmailID, strSubject, strBody, "", "", strSenderEmail, strPreamble, "", false, "", strAttachmentPath, bIgnoreHeaderAndFooter, false, strSenderEmail, strSenderName, false, false, true, strCC, strBCC);
                                         }
                                         KHelper.fnCaptureInfoToLogs("END Process to send email to: " + strEmailID + " with subject: " + strSubject, false, "");
                                         KHelper.fnCaptureInfoToLogs("*********************************************************************", false, "");
 
-                                        if (File.Exists(strFileName1))
+                                        if (File.Exists(strAttachmentPath))
                                         {
                                             try
                                             {
-                                                File.Delete(strFileName1);
+                                                File.Delete(strAttachmentPath);
                                             }
                                             catch (Exception)
                                             {
@@ -639,9 +638,9 @@ namespace DorriRia.Processors
                                 this.uploadGALVOLINToAWS(strAttachmentFileName, strSendersEmailAddress, strAWSLoginID, strAWSPassword);
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            KHelperFunctions.KHelper.fnCaptureInfoToLogs("Exception while uploading galvolin, excp = " + ex1.Message, false, "");
+                            KHelperFunctions.KHelper.fnCaptureInfoToLogs("Exception while uploading galvolin, excp = " + ex.Message, false, "");
                         }
                     }
                 }
@@ -680,8 +679,7 @@ namespace DorriRia.Processors
                         if (!string.IsNullOrEmpty(strSMTPTimeout))
                         {
                             // SmtpClient.Timeout is in milliseconds.
-                            int timeout = Convert.ToInt32(strSMTPTimeout);
-                            smtp.Timeout = timeout;
+                            smtp.Timeout = Convert.ToInt32(strSMTPTimeout);
                         }
                         smtp.Send(mail);
                         KHelperFunctions.KHelper.fnCaptureInfoToLogs("Email sent successfully.", false, "");
@@ -755,20 +753,19 @@ namespace DorriRia.Processors
                 if (s3Client != null)
                 {
                     string fileName = Path.GetFileName(strPath);
-                    string keydoex = strEmail.ToLower() + "/Emails/" + fileName;
-                    DateTime storedate = DateTime.UtcNow;
-                    // Overwrites the UtcNow value. GetLastWriteTime returns local time, and
-                    // ToFileTimeUtc converts it when it is stored.
-                    storedate = File.GetLastWriteTime(strPath);
+                    string strKey = strEmail.ToLower() + "/Emails/" + fileName;
+                    // GetLastWriteTime returns local time, and ToFileTimeUtc converts it when it
+                    // is stored.
+                    DateTime storedate = File.GetLastWriteTime(strPath);
                     var fileTransferUtility = new TransferUtility(s3Client);
                     var fileTransferUtilityRequest = new TransferUtilityUploadRequest
                     {
                         BucketName = "quatefeneu",
                         FilePath = strPath,
-                        Key = keydoex
+                        Key = strKey
                     };
                     fileTransferUtilityRequest.Metadata.Add("gmodified_on", storedate.ToFileTimeUtc().ToString());
-                    KHelperFunctions.KHelper.fnCaptureInfoToLogs("Uploading:" + keydoex, false, "");
+                    KHelperFunctions.KHelper.fnCaptureInfoToLogs("Uploading:" + strKey, false, "");
                     fileTransferUtility.Upload(fileTransferUtilityRequest);
                 }
                 else
