@@ -128,22 +128,22 @@ namespace DorriRia
 
             switch (nErrorCode)
             {
-                case -1:
+                case (int)ERRORCODES.AuthenticationFailure:
                     strMessage = "Authentication Failure!";
                     break;
-                case -5:
+                case (int)ERRORCODES.GeneralException:
                     strMessage = "There is a failure in downloading your email!";
                     break;
-                case -4:
+                case (int)ERRORCODES.SecureFileNotFound:
                     strMessage = "Could not find your secured file. The file is missing from the mail store or has not been synchronised!";
                     break;
-                case -2:
+                case (int)ERRORCODES.ServerURLInvalid:
                     strMessage = "The URL for the Microsoft Exchange EWS Service is not valid. Please check again!";
                     break;
-                case -3:
+                case (int)ERRORCODES.StorePathInvalid:
                     strMessage = "The path to the temporary store folder is invalid!";
                     break;
-                case 0:
+                case (int)ERRORCODES.Success:
                     strMessage = "Success";
                     break;
 
@@ -161,19 +161,19 @@ namespace DorriRia
 
                 if (strExceptionError.Contains("401") && strExceptionError.Contains("Unauthorized"))
                 {
-                    nError = -1;
+                    nError = (int)ERRORCODES.AuthenticationFailure;
                 }
                 else if (strExceptionError.Contains("remote name could not be resolved") || strExceptionError.Contains("the service didn't contain valid XML") || strExceptionError.Contains("404") || strExceptionError.Contains("The request failed"))
                 {
-                    nError = -2;
+                    nError = (int)ERRORCODES.ServerURLInvalid;
                 }
                 else if (strExceptionError.Contains("Could not find a part of the path"))
                 {
-                    nError = -3;
+                    nError = (int)ERRORCODES.StorePathInvalid;
                 }
                 else
                 {
-                    nError = -5;
+                    nError = (int)ERRORCODES.GeneralException;
                 }
 
             }
@@ -238,9 +238,8 @@ namespace DorriRia
                     folder.DisplayName = strFolderName;
                     folder.Save(WellKnownFolderName.Inbox);
 
-                    FolderView view1 = new FolderView(100);
                     //list folders
-                    foreach (Folder item in service.FindFolders(WellKnownFolderName.Inbox, view1))
+                    foreach (Folder item in service.FindFolders(WellKnownFolderName.Inbox, view))
                     {
                         if (item.DisplayName == strFolderName)
                         {
@@ -288,8 +287,8 @@ namespace DorriRia
             {
 
                 FolderId fldFolder = fnGetFolderByName(strFolderName);
-                Folder drinboxFolder1 = Folder.Bind(service, fldFolder);
-                int folderItemCount = drinboxFolder1.TotalCount;
+                Folder folder = Folder.Bind(service, fldFolder);
+                int folderItemCount = folder.TotalCount;
                 ItemView iv = new ItemView(Math.Max(folderItemCount, 1));
                 iv.PropertySet = new PropertySet(BasePropertySet.IdOnly);
                 FindItemsResults<Item> items = service.FindItems(fldFolder, "", iv);
@@ -320,9 +319,9 @@ namespace DorriRia
         {
             try
             {
-                FolderId folder = fnGetFolderByName(strFolder);
-                Folder drinboxFolder1 = Folder.Bind(service, folder);
-                drinboxFolder1.Empty(DeleteMode.MoveToDeletedItems, true); //You can use HardDelete, SoftDelete, MoveToDeletedItems values in the first parameter.
+                FolderId folderID = fnGetFolderByName(strFolder);
+                Folder folder = Folder.Bind(service, folderID);
+                folder.Empty(DeleteMode.MoveToDeletedItems, true); //You can use HardDelete, SoftDelete, MoveToDeletedItems values in the first parameter.
             }
             catch (Exception error)
             {
