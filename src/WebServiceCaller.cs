@@ -12,13 +12,12 @@ namespace DorriRia
         {
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
 
-            string strRetVal = objGALVOLINService.fnExecuteCommand(strObjectName, strCommand, strXMLParameters);
-            return strRetVal;
+            return objHybridTools.fnExecuteCommand(strObjectName, strCommand, strXMLParameters);
         }
 
         internal static bool fnResetKeysForDomainIdentities(long nUserID, string strSecuredAdminPassword, string strSecuredAdminPrivateKeyFileName, string[] lstDecryptionFileNames, string strTemporaryPassword, string strEmailAddressOfPrivateKeyHolder, ref string strError, string strWebURL)
@@ -26,12 +25,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnResetKeysForDomainIdentities(nUserID, strSecuredAdminPassword, strSecuredAdminPrivateKeyFileName, lstDecryptionFileNames, strTemporaryPassword, strEmailAddressOfPrivateKeyHolder, ref strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnResetKeysForDomainIdentities(nUserID, strSecuredAdminPassword, strSecuredAdminPrivateKeyFileName, lstDecryptionFileNames, strTemporaryPassword, strEmailAddressOfPrivateKeyHolder, ref strError);
         }
 
         internal static bool fnCheckStatus(string strWebURL)
@@ -39,12 +37,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnCheckStatus();
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnCheckStatus();
         }
 
         internal static bool fnCheckKeysFolders(out string strError, string strWebURL)
@@ -52,12 +49,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnCheckKeysFolders(out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnCheckKeysFolders(out strError);
         }
 
         internal static bool IsFilePresentInCorporateFolder(string strDecryptionFileName, out string strError, string strWebURL)
@@ -65,12 +61,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.IsFilePresentInCorporateFolder(strDecryptionFileName, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.IsFilePresentInCorporateFolder(strDecryptionFileName, out strError);
         }
 
         internal static bool fnGenerateKeys(string strDecryptionKeyFileName, string strEncryptionKeyFileName, string strSecuredPassword, string strSecurePasswordForAdministratorKeySet, int nKeySize, bool bCopyAdministratorKeySetAlso, string strAdministratorsUserMasterID, ServiceAccountDetailsHybrid[] lstSharedIdentities, out string strEncryptionKey, out string strError, string strWebURL)
@@ -78,12 +73,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnGenerateKeys(strDecryptionKeyFileName, strEncryptionKeyFileName, strSecuredPassword, strSecurePasswordForAdministratorKeySet, nKeySize, bCopyAdministratorKeySetAlso, strAdministratorsUserMasterID, lstSharedIdentities, out strEncryptionKey, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnGenerateKeys(strDecryptionKeyFileName, strEncryptionKeyFileName, strSecuredPassword, strSecurePasswordForAdministratorKeySet, nKeySize, bCopyAdministratorKeySetAlso, strAdministratorsUserMasterID, lstSharedIdentities, out strEncryptionKey, out strError);
         }
 
         internal static bool fnReplacePasswordOnKeyFile(string strDecryptionKeyFileName, long nUserType, string strSecuredOldPassword, string strSecuredNewPassword, out string strNewFileName, out string strOldFileName, string strWebURL)
@@ -91,12 +85,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnReplacePasswordOnKeyFile(strDecryptionKeyFileName, nUserType, strSecuredOldPassword, strSecuredNewPassword, out strNewFileName,out strOldFileName);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnReplacePasswordOnKeyFile(strDecryptionKeyFileName, nUserType, strSecuredOldPassword, strSecuredNewPassword, out strNewFileName,out strOldFileName);
         }
 
         internal static bool fnStoreKeys(string strEncryptionFileName, string strDecryptionFileName, string strIndividualDecryptionKey, string strIndividualEncryptionKey, string strAdminDecryptionKey, string strAdminEncryptionKey, out string strError, string strWebURL)
@@ -104,12 +97,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnStoreKeys(strEncryptionFileName, strDecryptionFileName, strIndividualDecryptionKey, strIndividualEncryptionKey, strAdminDecryptionKey, strAdminEncryptionKey, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnStoreKeys(strEncryptionFileName, strDecryptionFileName, strIndividualDecryptionKey, strIndividualEncryptionKey, strAdminDecryptionKey, strAdminEncryptionKey, out strError);
         }
 
         internal static bool fnRevokeKeys(string strCurrentEncryptFileName, string strCurrentDecryptFileName, string strNewEncryptFileName, string strNewDecryptFileName, int nKeyType, out string strError, string strWebURL)
@@ -117,12 +109,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnRevokeKeys(strCurrentEncryptFileName, strCurrentDecryptFileName, strNewEncryptFileName, strNewDecryptFileName, nKeyType, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnRevokeKeys(strCurrentEncryptFileName, strCurrentDecryptFileName, strNewEncryptFileName, strNewDecryptFileName, nKeyType, out strError);
         }
 
         internal static bool fnAuthenticateUserByPrivateKey(string strPasswordToReEncryptE, string strEncryptedDecryptionFileNames, int nUserType, string strEmailAddressOfThePrivateKeyHolder, string strAdminKeyFileName, string strWebURL)
@@ -130,12 +121,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnAuthenticateUserByPrivateKey(strPasswordToReEncryptE, strEncryptedDecryptionFileNames, nUserType, strEmailAddressOfThePrivateKeyHolder, strAdminKeyFileName);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnAuthenticateUserByPrivateKey(strPasswordToReEncryptE, strEncryptedDecryptionFileNames, nUserType, strEmailAddressOfThePrivateKeyHolder, strAdminKeyFileName);
         }
 
         internal static bool fnGenerateGALVOLINForAdminKey(string[] lstDecryptionKeyFileName, string strAdminPasswordE, string strAdminEmailAddressE, string strAdminPublicKeyE, bool bGenerateOnlyForAdminKey, out string[] lstFilesThatNeedRegeneration, out string strError, string strWebURL)
@@ -143,12 +133,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnGenerateGALVOLINForAdminKey(lstDecryptionKeyFileName, strAdminPasswordE, strAdminEmailAddressE, strAdminPublicKeyE, bGenerateOnlyForAdminKey,out lstFilesThatNeedRegeneration, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnGenerateGALVOLINForAdminKey(lstDecryptionKeyFileName, strAdminPasswordE, strAdminEmailAddressE, strAdminPublicKeyE, bGenerateOnlyForAdminKey,out lstFilesThatNeedRegeneration, out strError);
         }
 
         internal static bool fnUpdateServiceAccountStatus(string[] lstDecryptionKeyFileName, string strAdminPasswordE, string strAdminEmailAddressE, string strAdminPrivateKeyE, string strServiceAccountEmailAddress, string strPublicKeyForServiceAccountHolder, bool bAdd, out string strError, string strWebURL)
@@ -156,12 +145,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnUpdateServiceAccountStatus(lstDecryptionKeyFileName, strAdminPasswordE, strAdminEmailAddressE, strAdminPrivateKeyE, strServiceAccountEmailAddress, strPublicKeyForServiceAccountHolder, bAdd, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnUpdateServiceAccountStatus(lstDecryptionKeyFileName, strAdminPasswordE, strAdminEmailAddressE, strAdminPrivateKeyE, strServiceAccountEmailAddress, strPublicKeyForServiceAccountHolder, bAdd, out strError);
         }
 
         internal static bool fnCreateGALVOLINForKey(string strIdentityEmailAddress, ServiceAccountDetailsHybrid[] lstSharedIdentities, string strDecryptionKeyFileName, string strUserPasswordE, out string strError, string strWebURL)
@@ -169,12 +157,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnCreateGALVOLINForKey(strIdentityEmailAddress, lstSharedIdentities, strDecryptionKeyFileName, strUserPasswordE, out strError);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnCreateGALVOLINForKey(strIdentityEmailAddress, lstSharedIdentities, strDecryptionKeyFileName, strUserPasswordE, out strError);
         }
 
 
@@ -183,12 +170,11 @@ namespace DorriRia
             //ssl does not work if not specified - as company doesnt have keys that does not work with these protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HybridTools objGALVOLINService = new HybridTools();
-            objGALVOLINService.Timeout = 120000;
-            objGALVOLINService.Url = strWebURL;
-            fnSetCredentialsAndProxyGWP(objGALVOLINService);
-            bool bRetVal = objGALVOLINService.fnSendEmail(contents);
-            return bRetVal;
+            HybridTools objHybridTools = new HybridTools();
+            objHybridTools.Timeout = 120000;
+            objHybridTools.Url = strWebURL;
+            fnSetCredentialsAndProxyGWP(objHybridTools);
+            return objHybridTools.fnSendEmail(contents);
         }
 
         //get the proxy settings from system, if any and consume it
@@ -212,14 +198,8 @@ namespace DorriRia
                 }
                 else
                 {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        //No proxy settings so set it to null
-                        service.Proxy = null;
-                    }
+                    //No proxy settings so set it to null
+                    service.Proxy = null;
                 }
 
                 ServicePointManager.Expect100Continue = false;
