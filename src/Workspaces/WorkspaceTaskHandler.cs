@@ -106,7 +106,7 @@ namespace DorriRia.Workspaces
 
         bool fnSecureAndAddFile(string strContents)
         {
-            bool bFlag = true;
+            bool bResult = true;
             try
             {
                 XmlDocument xmlEmailDoc = new XmlDocument();
@@ -183,16 +183,16 @@ namespace DorriRia.Workspaces
                 }
                 if (bSuccess == false)
                 {
-                    bFlag = false;
+                    bResult = false;
                     KHelper.fnCaptureInfoToLogs("Error while adding the file, Error : " + (bEncrypted ? lw.Error : "the file could not be secured"), false);
                 }
             }
             catch (Exception ex)
             {
                 KHelper.fnCaptureInfoToLogs("Exception while adding the file, Error : " + ex.Message, false);
-                bFlag = false;
+                bResult = false;
             }
-            return bFlag;
+            return bResult;
         }
         /// <summary>
         /// Builds a secured file at strDestinationFile for the group and, after a successful
