@@ -12,7 +12,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 5: bounced invitations from quatefenmails.mailqueue and from the Exchange mailbox of emailLoginID (the
+    /// Bounced invitations from quatefenmails.mailqueue and from the Exchange mailbox of emailLoginID (the
     /// stand-in store under EWS_MAILBOX_ROOT), through the service's own start. The first pass runs at start, so
     /// everything is put in place before it.
     /// </summary>

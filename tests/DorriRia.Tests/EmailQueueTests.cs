@@ -6,7 +6,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 2: quatefen.mailqueue rows sent directly by SMTP, through the service's own start.
+    /// Rows of quatefen.mailqueue sent directly by SMTP, through the service's own start.
     /// </summary>
     public class EmailQueueTests : IDisposable
     {

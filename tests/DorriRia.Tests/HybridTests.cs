@@ -10,7 +10,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 2's hybrid path (mailqueue rows of a hybrid domain identity go to the Hybrid stand-in) and job 7's S3
+    /// The mail queue's hybrid path (mailqueue rows of a hybrid domain identity go to the Hybrid stand-in) and the optimised sender's S3
     /// upload of .galvolin attachments, through the service's own start.
     /// </summary>
     public class HybridTests : IDisposable

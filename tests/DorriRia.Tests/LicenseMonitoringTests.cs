@@ -7,7 +7,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 6: the run fires only at 00:01 UTC, so its steps are called in the order fnExecuteLicenseMonitoring
+    /// The run fires only at 00:01 UTC, so its steps are called in the order fnExecuteLicenseMonitoring
     /// calls them; the service then sends the notices they queued.
     /// </summary>
     public class LicenseMonitoringTests : IDisposable

@@ -5,7 +5,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 3: quatefen.notifications become mails to the key's owner; the hourly exception check.
+    /// Rows of quatefen.notifications become mails to the key's owner; the hourly exception check.
     /// </summary>
     public class NotificationsTests : IDisposable
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 7: quatefen.mailqueue_optimised rows of KSecure-encrypted JSON, through the service's own start.
+    /// Rows of quatefen.mailqueue_optimised made of KSecure-encrypted JSON, through the service's own start.
     /// </summary>
     public class OptimisedEmailSenderTests : IDisposable
     {

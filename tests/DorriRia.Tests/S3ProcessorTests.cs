@@ -8,7 +8,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 4: s3files / s3myfolderfiles imports and stats, and domain_uploads to the Hybrid stand-in, through the
+    /// The s3files / s3myfolderfiles imports and stats, and domain_uploads to the Hybrid stand-in, through the
     /// service's own start.
     /// </summary>
     public class S3ProcessorTests : IDisposable

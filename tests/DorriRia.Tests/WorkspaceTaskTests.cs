@@ -10,7 +10,7 @@ using Xunit;
 namespace DorriRia.Tests
 {
     /// <summary>
-    /// Job 8: task files in workspace_action_base_folder/workspace_actions, through the service's own start.
+    /// Task files in workspace_action_base_folder/workspace_actions, through the service's own start.
     /// </summary>
     public class WorkspaceTaskTests : IDisposable
     {
