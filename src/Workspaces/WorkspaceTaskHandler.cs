@@ -181,7 +181,7 @@ namespace DorriRia.Workspaces
                 {
                     File.Delete(strSourceFile + ".galvolin");
                 }
-                if (bSuccess == false)
+                else
                 {
                     bResult = false;
                     KHelper.fnCaptureInfoToLogs("Error while adding the file, Error : " + (bEncrypted ? lw.Error : "the file could not be secured"), false);
